@@ -72,6 +72,11 @@ namespace WELDETEC.Soft32Updater.Shared.ApplicationData
 
         #region External use constants
 
+        /// <summary>
+        /// The languages the user interface is written in.
+        /// </summary>
+        public static readonly string SupportedLanguages = "English";
+
         public class WebAddresses
         {
             public static readonly string Soft32Home = "http://www.updates-portal.example";
@@ -317,6 +322,7 @@ namespace WELDETEC.Soft32Updater.Shared.ApplicationData
             public static readonly string SettingsSelfApplicationUpdateAvailable = ApplicationName + " needs to be updated";
             public static readonly string SettingsSelfApplicationUpdateUpToDate = ApplicationName + " is up-to-date";
             public static readonly string SettingsConnectionProblems = "Can't check for last version";
+            public static readonly string WorkingPleaseWait = "Working, please wait...";
 
 
             #region About
@@ -499,8 +505,8 @@ namespace WELDETEC.Soft32Updater.Shared.ApplicationData
 
             XElement elmRoot = new XElement(SettingsRootElementName);
 
-            // Writes the match results as one child of the root element. Load looks that child up
-            // by WCFSearchResult.XElementParentName, so the two names must stay in step.
+            // Writes the match results as one child of the root element, which Load looks up by the
+            // same name, WCFSearchResult.SearchResultsGroupElementName.
             XElement elmMatchResults = WCFSearchResult.GetXElement(this._matchResults);
             elmRoot.Add(elmMatchResults);
 
@@ -516,7 +522,7 @@ namespace WELDETEC.Soft32Updater.Shared.ApplicationData
         {
             // Only the match results are read back. Distinct matches and updates are not stored
             // and are derived again on demand.
-            WCFSearchResult[] usageData = WCFSearchResult.FromXElementParrent(doc.Root.Element(WCFSearchResult.XElementParentName));
+            WCFSearchResult[] usageData = WCFSearchResult.FromXElementParrent(doc.Root.Element(WCFSearchResult.SearchResultsGroupElementName));
 
             this.SetMatchResults(usageData);
         }

@@ -427,7 +427,7 @@ namespace WELDETEC.Soft32Updater.Shared.ApplicationData
                     }
                     // A bool is stored as its text, "True" or "False", which Load reads back with
                     // bool.TryParse.
-                    key.SetValue("LaunchDownloadPageWhenUpdatesAreFound", settings.LaunchDownloadPageWhenUpdatesAreFound, Microsoft.Win32.RegistryValueKind.String);
+                    key.SetValue("LaunchDownloadPageWhenUpdatesAreFound", settings.LaunchDownloadPageWhenUpdatesAreFound.ToString(), Microsoft.Win32.RegistryValueKind.String);
                     // Start-with-Windows is not kept in this key; it is applied straight to the OS
                     // startup registration, and Load reads it back from there.
                     if (settings.LoadApplicationAtStartUp)
@@ -439,7 +439,7 @@ namespace WELDETEC.Soft32Updater.Shared.ApplicationData
                         Utils.RemoveFromWindowsStartUp(settings.MainExeName);
                     }
                     key.SetValue("Language", settings.SelectedLanguage, Microsoft.Win32.RegistryValueKind.String);
-                    key.SetValue("NotifyWhenScanStarts", settings.NotifyWhenScanStarts, Microsoft.Win32.RegistryValueKind.String);
+                    key.SetValue("NotifyWhenScanStarts", settings.NotifyWhenScanStarts.ToString(), Microsoft.Win32.RegistryValueKind.String);
                     // Enums are stored as invariant integer text, so renaming members is harmless
                     // but renumbering them changes what old stored values mean on load.
                     key.SetValue("UpdateMode", Convert.ToString((int)settings.SelectedUpdateMode, NumberFormatInfo.InvariantInfo), Microsoft.Win32.RegistryValueKind.String);
@@ -450,10 +450,10 @@ namespace WELDETEC.Soft32Updater.Shared.ApplicationData
                     key.SetValue("LastCheckedForUpdates", tmp.ToString(DateTimeFormatInfo.InvariantInfo), Microsoft.Win32.RegistryValueKind.String);
                     key.SetValue("LastScan", settings.LastScan.ToString(DateTimeFormatInfo.InvariantInfo), Microsoft.Win32.RegistryValueKind.String);
                     key.SetValue("ClientIdentificator", settings.ClientId, Microsoft.Win32.RegistryValueKind.String);
-                    key.SetValue("IncludeBetaUpdates", settings.IncludeBetaUpdates, Microsoft.Win32.RegistryValueKind.String);
-                    // The enum cast to int is stored with kind String, which writes its decimal
-                    // text; Load parses it with int.TryParse.
-                    key.SetValue("InstallationType", (int)settings.InstallationType, Microsoft.Win32.RegistryValueKind.String);
+                    key.SetValue("IncludeBetaUpdates", settings.IncludeBetaUpdates.ToString(), Microsoft.Win32.RegistryValueKind.String);
+                    // The enum is stored as the decimal text of its number; Load parses it with
+                    // int.TryParse.
+                    key.SetValue("InstallationType", ((int)settings.InstallationType).ToString(CultureInfo.InvariantCulture), Microsoft.Win32.RegistryValueKind.String);
                     if (settings.InstallationDetails == null || settings.InstallationDetails == string.Empty)
                     {
                         // The false argument means a missing value is not an error.

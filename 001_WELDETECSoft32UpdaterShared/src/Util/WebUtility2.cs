@@ -107,6 +107,68 @@ namespace WELDETEC.Soft32Updater.Shared.Util
             return writer.ToString();
         }
 
+        /// <summary>
+        /// Writes value to output with the characters HTML gives a meaning to, and those from
+        /// 160 to 255, written as character references. A null value writes nothing.
+        /// </summary>
+        public static void HtmlEncode(string value, System.IO.TextWriter output)
+        {
+            if (value == null)
+            {
+                return;
+            }
+            if (output == null)
+            {
+                throw new System.ArgumentNullException("output");
+            }
+            foreach (char current in value)
+            {
+                switch (current)
+                {
+                    case '<':
+                        output.Write("&lt;");
+                        break;
+                    case '>':
+                        output.Write("&gt;");
+                        break;
+                    case '"':
+                        output.Write("&quot;");
+                        break;
+                    case '&':
+                        output.Write("&amp;");
+                        break;
+                    default:
+                        if (current == '\'' || (current >= 160 && current < 256))
+                        {
+                            output.Write("&#");
+                            output.Write(((int)current).ToString(System.Globalization.NumberFormatInfo.InvariantInfo));
+                            output.Write(';');
+                        }
+                        else
+                        {
+                            output.Write(current);
+                        }
+                        break;
+                }
+            }
+        }
+
+        /// <summary>
+        /// The index of the first character from startIndex on that HtmlEncode changes, or -1.
+        /// </summary>
+        private static int mq(string value, int startIndex)
+        {
+            for (int index = startIndex; index < value.Length; index++)
+            {
+                char current = value[index];
+                if (current == '<' || current == '>' || current == '"' || current == '&' || current == '\'' || (current >= 160 && current < 256))
+                {
+                    return index;
+                }
+            }
+            return -1;
+        }
+
         public static string HtmlDecode(string value)
         {
             if (string.IsNullOrEmpty(value))

@@ -22,6 +22,8 @@ namespace WELDETEC.Soft32Updater.Shared.Registry.SpecialLocations
         private static readonly string StartMenuInternetX64;
         private static readonly string StartMenuInternetX86;
         private static readonly string UninstallSoft32Updater;
+        private static readonly string HKLMRunRegLocation;
+        private static readonly string HKLMRunOnceRegLocation;
 
         static SpecialLocationsHelper()
         {
@@ -39,6 +41,8 @@ namespace WELDETEC.Soft32Updater.Shared.Registry.SpecialLocations
             StartMenuInternetX64 = @"SOFTWARE\WOW6432Node\Clients\StartMenuInternet"; //HKEY_LOCAL_MACHINE
             StartMenuInternetX86 = @"SOFTWARE\Clients\StartMenuInternet"; //HKEY_LOCAL_MACHINE
             UninstallSoft32Updater = @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\Shared.Defaults_is1"; //HKEY_LOCAL_MACHINE
+            HKLMRunRegLocation = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run"; //HKEY_LOCAL_MACHINE
+            HKLMRunOnceRegLocation = @"SOFTWARE\Microsoft\Windows\CurrentVersion\RunOnce"; //HKEY_LOCAL_MACHINE
         }
 
         /// <summary>
@@ -131,6 +135,12 @@ namespace WELDETEC.Soft32Updater.Shared.Registry.SpecialLocations
                             case SpecialLocations.ShellFolder.OEMLinks:
                                 physicalLocation = Convert.ToString(shellSoftware.GetValue(RegistryNames.ShellFolders.OEMLinks));
                                 break;
+                            case SpecialLocations.ShellFolder.Desktop:
+                                physicalLocation = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+                                break;
+                            case SpecialLocations.ShellFolder.StartMenu:
+                                physicalLocation = Environment.GetFolderPath(Environment.SpecialFolder.StartMenu);
+                                break;
                             default:
                                 throw new NotImplementedException("ShellFolder " + shellFolder + " seems not to be implemented." );
                         }
@@ -178,6 +188,12 @@ namespace WELDETEC.Soft32Updater.Shared.Registry.SpecialLocations
 
                 case RegistryLocations.UninstallSoft32Updater:
                     return UninstallSoft32Updater;
+
+                case RegistryLocations.HKLMRun:
+                    return HKLMRunRegLocation;
+
+                case RegistryLocations.HKLMRunOnce:
+                    return HKLMRunOnceRegLocation;
 
                 default:
                     throw new NotImplementedException("RegistryLocation " + regLocation + " seems not to be implemented.");

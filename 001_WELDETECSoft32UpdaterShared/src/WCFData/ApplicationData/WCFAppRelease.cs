@@ -2,7 +2,6 @@ namespace WELDETEC.Soft32Updater.Shared.WCFData.ApplicationData
 {
     using System;
     using System.Runtime.Serialization;
-    using Search;
 
     /// <summary>
     /// Data members not known to this class are kept in ExtensionData and written back when the

@@ -666,7 +666,7 @@ namespace WELDETEC.Soft32Updater.Shared.WCFData.MatchData
                                 ? String.Empty
                                 : matchResult.MatchResult.DBBetaProductVersionId.Value.ToString() ),
                         new XAttribute( WCFMatchResult.DBVersionTypeStr, matchResult.MatchResult.DBVersionType ),
-                        new XAttribute( WCFMatchResult.SetInactiveFlagStr,
+                        new XAttribute( WCFMatchResult.SetInactiveDueToDetectionAffinityStr,
                             matchResult.MatchResult.SetInactiveDueToDetectionAffinity.ToString() ) );
 
                     returnValue.Add( xElementMatch );
