@@ -8,7 +8,6 @@ using System.Linq;
 using WELDETEC.Soft32Updater.SearchFramework.CommonLocations;
 using WELDETEC.Soft32Updater.SearchFramework.Registry;
 using WELDETEC.Soft32Updater.Shared.Search;
-using WELDETEC.Soft32Updater.Shared.Utils;
 
 #endregion
 namespace WELDETEC.Soft32Updater.SearchFramework
@@ -311,10 +310,10 @@ namespace WELDETEC.Soft32Updater.SearchFramework
                     _normalItems.AddRange(foundProducts);
                     break;
                 case ItemPriority.BelowNormal:
+                case ItemPriority.Low:
                     _foundPrograms.AddRange(foundProducts);
                     break;
                 default:
-                    // Low has no bucket here, so a batch tagged Low fails with this exception.
                     throw new NotImplementedException("Unexpacted priority: " + priority + ".");
             }
         }

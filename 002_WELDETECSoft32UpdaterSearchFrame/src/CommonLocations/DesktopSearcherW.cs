@@ -31,7 +31,7 @@ namespace WELDETEC.Soft32Updater.SearchFramework.CommonLocations
         {
             if (handler == null)
             {
-                throw new InvalidOperationException(RESOURCES.RESULT_HANDLER_NOT_DEFINED);
+                throw new InvalidOperationException(Resources.ErrorCallbackProcedureNotSet);
             }
 
             // Stop sets _shutDown to true, so it has to run before the flag is reset; swapping

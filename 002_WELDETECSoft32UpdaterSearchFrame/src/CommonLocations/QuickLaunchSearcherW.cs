@@ -32,7 +32,7 @@ namespace WELDETEC.Soft32Updater.SearchFramework.CommonLocations
         {
             if (handler == null)
             {
-                throw new InvalidOperationException(RESOURCES.RESULT_HANDLER_NOT_DEFINED);
+                throw new InvalidOperationException(Resources.ErrorCallbackProcedureNotSet);
             }
             // Must come before _shutDown is reset, since Stop sets it to true.
             Stop();

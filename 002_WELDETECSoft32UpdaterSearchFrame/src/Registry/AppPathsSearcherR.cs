@@ -9,7 +9,6 @@ using WELDETEC.Soft32Updater.AccessFramework.Registry;
 using WELDETEC.Soft32Updater.Shared.Registry;
 using WELDETEC.Soft32Updater.Shared.Registry.SpecialLocations;
 using WELDETEC.Soft32Updater.Shared.Search;
-using WELDETEC.Soft32Updater.Shared.Utils;
 
 #endregion
 namespace WELDETEC.Soft32Updater.SearchFramework.Registry

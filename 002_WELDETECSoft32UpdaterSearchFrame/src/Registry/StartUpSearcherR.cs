@@ -179,7 +179,7 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
         private void PerformSearch()
         {
             // Check whether user requested cancel.
-            if (this.searchWorker.CancellationPending)
+            if (this.cancellationPending)
             {
                 return;
             }
@@ -188,7 +188,7 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
             IEnumerable<StartUpItem> items = GetRegistryEntries();
 
             // Check whether user requested cancel.
-            if (this.searchWorker.CancellationPending)
+            if (this.cancellationPending)
             {
                 return;
             }
@@ -197,7 +197,7 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
             var validResults = new List<IProductInfo>(FilterEntries(items));
 
             // Check whether user requested cancel.
-            if (this.searchWorker.CancellationPending)
+            if (this.cancellationPending)
             {
                 return;
             }

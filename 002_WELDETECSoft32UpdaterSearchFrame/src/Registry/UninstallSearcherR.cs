@@ -180,7 +180,7 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
         private void PerformSearch()
         {
             // Check whether user requested cancel.
-            if (this.searchWorker.CancellationPending)
+            if (this.cancellationPending)
             {
                 return;
             }
@@ -189,7 +189,7 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
             IEnumerable<UninstallItem> items = GetRegistryEntries();
 
             // Check whether user requested cancel.
-            if (this.searchWorker.CancellationPending)
+            if (this.cancellationPending)
             {
                 return;
             }
@@ -198,7 +198,7 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
             var filteredResults = FilterEntries(items);
 
             // Check whether user requested cancel.
-            if (this.searchWorker.CancellationPending)
+            if (this.cancellationPending)
             {
                 return;
             }
