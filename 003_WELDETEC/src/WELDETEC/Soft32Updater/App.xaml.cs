@@ -407,7 +407,7 @@ namespace WELDETEC.Soft32Updater
       var u = UserInformation;
       var result = Soft32WCFClient.ReportProgramException(u, e);
 
-      return result == WcfOperationState.Completed;
+      return result == WcfOperationState.OperationSucceeded;
     }
 
     private void Application_Closing(object sender, ExitEventArgs e)
@@ -868,13 +868,13 @@ namespace WELDETEC.Soft32Updater
             Soft32UpdaterVersion = ApplicationData.ApplicationVersion.FileVersion.ToString()
           };
           break;
-        case Soft32ResultsPageRequestType.StartScan:
+        case Soft32ResultsPageRequestType.Scan:
           if (ApplicationState == Shared.ApplicationSettings.ApplicationState.Idle)
             this.DoScan();
 
           response = new ScanResponse { ScanStarted = (ApplicationState == Shared.ApplicationSettings.ApplicationState.Scanning) ? bool.TrueString : bool.FalseString };
           break;
-        case Soft32ResultsPageRequestType.SettingsWindowStateRequest:
+        case Soft32ResultsPageRequestType.ShowSettingsWindow:
 
           Action switchSettingsOpennes = () => OnShowSettingsWindow(this.notifyIcon, EventArgs.Empty);
           Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, switchSettingsOpennes);
@@ -883,7 +883,7 @@ namespace WELDETEC.Soft32Updater
           resp.SettingsWindowShowed = (settings != null) && (settings.Visibility == Visibility.Visible) ? bool.TrueString : bool.FalseString;
           response = resp;
           break;
-        case Soft32ResultsPageRequestType.PerformUpdateCheck:
+        case Soft32ResultsPageRequestType.StartAutoUpdate:
 
           Action doUpdateCheck = () => this.CheckForUpdates();
           Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, doUpdateCheck);
@@ -907,7 +907,7 @@ namespace WELDETEC.Soft32Updater
       u.LastScan = DateTime.Now;
       var result = c.ProcessMatches(apps, u);
 
-      if (result == WcfOperationState.Completed)
+      if (result == WcfOperationState.OperationSucceeded)
       {
         var data = c.GetWCFResults();
         GetAppData().SetMatchResults(data);

@@ -1,5 +1,4 @@
 using WELDETEC.Soft32Updater.Shared.ApplicationData;
-using WELDETEC.Soft32Updater.Shared.Util.CustomizedEventArgs;
 using System;
 using System.Net;
 using System.Threading;

@@ -1,14 +1,7 @@
-using WELDETEC.Soft32Updater.Shared;
-using WELDETEC.Soft32Updater.Shared.Resource;
-using WELDETEC.Soft32Updater.Shared.Response.Management;
 using WELDETEC.Soft32Updater.Shared.Util;
-using WELDETEC.Soft32Updater.Shared.Util.CustomizedEventArgs;
 using WELDETEC.Soft32Updater.Shared.Util.Extensions;
 using WELDETEC.Soft32Updater.Shared.WCFData.MatchData;
 using WELDETEC.Soft32Updater.Shared.WCFData.ApplicationData;
-using WELDETEC.Soft32Updater.Shared.Util.OS_API;
-using WELDETEC.Soft32Updater.Shared.Util.OS_API.Windows;
-using WELDETEC.Soft32Updater.Shared.Util.OS_API.Windows.Library;
 using System;
 using System.Diagnostics;
 using System.ServiceModel;
