@@ -14,6 +14,17 @@ internal sealed class BalloonNotifier
     private global::System.Windows.Forms.NotifyIcon _TrayIcon;
     private bool _WaitingBalloonClick;
 
+    /// <summary>
+    /// Shows balloons on trayIcon. A click on one reaches the handlers; IsShowing turns false
+    /// when the balloon is gone, whether clicked or closed.
+    /// </summary>
+    public BalloonNotifier(global::System.Windows.Forms.NotifyIcon trayIcon)
+    {
+        this.SetTrayIcon(trayIcon);
+        trayIcon.BalloonTipClicked += this.NotifyIcon_BalloonTipClicked;
+        trayIcon.BalloonTipClosed += this.NotifyIcon_BalloonTipShown;
+    }
+
     public global::System.Windows.Forms.NotifyIcon GetTrayIcon()
     {
         return this._TrayIcon;

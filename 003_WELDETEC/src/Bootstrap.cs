@@ -8,6 +8,7 @@ internal static class Bootstrap
     [STAThread]
     private static void Main()
     {
+        AssemblyResolver.RegisterResolver();
         WELDETEC.Soft32Updater.App.Main();
     }
 }

@@ -438,7 +438,7 @@ namespace WELDETEC.Soft32Updater
           var t = notifyIcon.GetType();
           var doubleClickEvHandler = t.GetMethod("OnDoubleClick", BindingFlags.Instance | BindingFlags.NonPublic);
           if (doubleClickEvHandler != null)
-            doubleClickEvHandler.Invoke(notifyIcon, null);
+            doubleClickEvHandler.Invoke(notifyIcon, new object[] { EventArgs.Empty });
 
           return null;
         }), null);
@@ -653,7 +653,7 @@ namespace WELDETEC.Soft32Updater
       {
         var span = DateTime.Now - ApplicationSettings.LastScan;
         var timeAgo = span.TimeAgo();
-        res = string.Format(ApplicationData.UIMessages.ScanInformationsMessage_ContextMenu, timeAgo);
+        res = string.Format(ApplicationData.UIMessages.ScanInformationsMessage_ContextMenu, timeAgo, ApplicationSettings.LastScan.ToShortDateString());
       }
 
       scanInfo.Text = res;
@@ -701,7 +701,7 @@ namespace WELDETEC.Soft32Updater
 
     private static System.Drawing.Icon LoadNotifyIcon(string resourceUri)
     {
-      var stream = System.Windows.Application.GetResourceStream(new Uri(resourceUri)).Stream;
+      var stream = typeof(App).Assembly.GetManifestResourceStream(resourceUri);
       return System.Drawing.Icon.FromHandle(new Bitmap(stream).GetHicon());
     }
 

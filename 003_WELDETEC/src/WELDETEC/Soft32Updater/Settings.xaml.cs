@@ -48,6 +48,9 @@ namespace WELDETEC.Soft32Updater {
         #endregion
         #region public members
         // ----------------------------------------------------------
+        public Settings() {
+            InitializeComponent();
+        } // Settings
         public Settings(WELDETEC.Soft32Updater.Shared.ApplicationData.ApplicationSettings applicationSettings, UserInformation userInformation) : this() {
             this.applicationSettings = applicationSettings;
             // Cloned so the checkbox and radio handlers can write freely without touching the
