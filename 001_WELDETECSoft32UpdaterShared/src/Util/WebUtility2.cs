@@ -138,7 +138,7 @@ namespace WELDETEC.Soft32Updater.Shared.Util
                         output.Write("&amp;");
                         break;
                     default:
-                        if (current == '\'' || (current >= 160 && current < 256))
+                        if (IsWrittenAsNumber(current))
                         {
                             output.Write("&#");
                             output.Write(((int)current).ToString(System.Globalization.NumberFormatInfo.InvariantInfo));
@@ -161,12 +161,20 @@ namespace WELDETEC.Soft32Updater.Shared.Util
             for (int index = startIndex; index < value.Length; index++)
             {
                 char current = value[index];
-                if (current == '<' || current == '>' || current == '"' || current == '&' || current == '\'' || (current >= 160 && current < 256))
+                if (current == '<' || current == '>' || current == '"' || current == '&' || IsWrittenAsNumber(current))
                 {
                     return index;
                 }
             }
             return -1;
+        }
+
+        /// <summary>
+        /// The characters HtmlEncode writes as a numeric character reference.
+        /// </summary>
+        private static bool IsWrittenAsNumber(char current)
+        {
+            return current == '\'' || (current >= 160 && current < 256);
         }
 
         public static string HtmlDecode(string value)
