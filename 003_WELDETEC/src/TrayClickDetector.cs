@@ -38,18 +38,22 @@ internal sealed class TrayClickDetector
         lock (this.padlock)
         {
             CancelPendingClick();
-            this.pendingClick = new System.Threading.Timer(state =>
+            System.Threading.Timer timer = null;
+            timer = new System.Threading.Timer(state =>
             {
                 lock (this.padlock)
                 {
-                    if (this.pendingClick == null)
+                    // A timer replaced or cancelled after its callback was queued stays silent.
+                    if (this.pendingClick != timer)
                     {
                         return;
                     }
                     CancelPendingClick();
                 }
                 Raise(context, this.clickHandler, sender, e);
-            }, null, this.doubleClickTime, Timeout.Infinite);
+            }, null, Timeout.Infinite, Timeout.Infinite);
+            this.pendingClick = timer;
+            timer.Change(this.doubleClickTime, Timeout.Infinite);
         }
     }
 
