@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Xml.Linq;
 using WELDETEC.Soft32Updater.Shared.Search;
+using WELDETEC.Soft32Updater.Shared.Util;
 using WELDETEC.Soft32Updater.Shared.WCFData.MatchData;
 using Xunit;
 using AppData = WELDETEC.Soft32Updater.Shared.ApplicationData.ApplicationData;
@@ -67,6 +68,11 @@ public class MatchResultsTests
         loaded.ResetUpdates();
         Assert.Equal(new[] { "Old", "Current" }, loaded.GetUpdates(true).Select(r => r.ProductName).OrderByDescending(n => n));
         Assert.Equal(2, loaded.UpdatesCount);
+
+        // A document without a declaration, in a one-byte encoding, is written whole.
+        var latin1 = System.Text.Encoding.GetEncoding(28591);
+        byte[] written = Utils.GetXDocumentToByte(new XDocument(new XElement("a", "caf\u00e9")), latin1);
+        Assert.EndsWith("<a>caf\u00e9</a>", latin1.GetString(written));
     }
 
     [Fact]

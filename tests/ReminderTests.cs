@@ -41,6 +41,30 @@ public class ReminderTests
     }
 
     [Fact]
+    public void AHandlerThatRemovesAnEntryOrThrowsLeavesTheTimerRunning()
+    {
+        var reminder = new Reminder();
+        int first = reminder.AddEntry(new ReminderEntry(DateTime.Now.AddDays(-2), Frequency.Daily));
+        reminder.AddEntry(new ReminderEntry(DateTime.Now.AddDays(-2), Frequency.Daily));
+        int third = reminder.AddEntry(new ReminderEntry(DateTime.Now.AddDays(-2), Frequency.Daily));
+        reminder.ReminderAlarm += entry =>
+        {
+            if (entry.UniqueIdentificator != first)
+                throw new TimeoutException();
+            reminder.RemoveEntry(third);
+        };
+        // The timer is one-shot: when its check runs, it is off.
+        var timer = (System.Timers.Timer)typeof(Reminder).GetField("reminderCheckTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(reminder);
+        timer.Enabled = false;
+
+        var error = Assert.Throws<TargetInvocationException>(() => Check(reminder));
+        Assert.IsType<TimeoutException>(error.InnerException);
+        Assert.Null(reminder.GetEntry(third));
+        Assert.True(timer.Enabled);
+        reminder.Clear();
+    }
+
+    [Fact]
     public void FrequencyPeriods()
     {
         var start = new DateTime(2026, 1, 1);

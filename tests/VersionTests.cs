@@ -43,6 +43,15 @@ public class VersionTests
     }
 
     [Fact]
+    public void InstallerAndUninstallerNames()
+    {
+        Assert.True(Utils.StringMatchesCommonInstallerName("Setup"));
+        Assert.False(Utils.StringMatchesCommonUninstallerName("Setup"));
+        Assert.True(Utils.StringMatchesCommonUninstallerName("uninst"));
+        Assert.False(Utils.StringMatchesCommonInstallerName("uninst"));
+    }
+
+    [Fact]
     public void ExeVersionInfoReadsARealExecutable()
     {
         string exe = Assembly.GetEntryAssembly().Location;

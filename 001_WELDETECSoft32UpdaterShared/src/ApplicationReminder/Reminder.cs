@@ -50,12 +50,12 @@ namespace WELDETEC.Soft32Updater.Shared.ApplicationReminder
                 position = this.reminderEntries.Count > 0 ? this.reminderEntries.Values.Last().UniqueIdentificator + 1 : 0;
                 reminderEntry.UniqueIdentificator = position;
                 this.reminderEntries.Add(reminderEntry.UniqueIdentificator, reminderEntry);
-            }
-            // The timer is one-shot and is re-enabled after each check. It is created again only
-            // when there is none or it is off, for example after Clear.
-            if (this.reminderCheckTimer == null || !this.reminderCheckTimer.Enabled)
-            {
-                this.InitializeTimers();
+                // The timer is one-shot and is re-enabled after each check, even one whose handler
+                // throws. It is created again only when there is none, for example after Clear.
+                if (this.reminderCheckTimer == null)
+                {
+                    this.InitializeTimers();
+                }
             }
             return position;
         }
@@ -68,7 +68,8 @@ namespace WELDETEC.Soft32Updater.Shared.ApplicationReminder
         public ReminderEntry GetEntry(int uniqueIdentificator)
         {
             ReminderEntry entry;
-            // Reads without the lock, unlike AddEntry and the timer callback.
+            // Reads without the lock, unlike the methods that change the entries and the timer
+            // callback.
             this.reminderEntries.TryGetValue(uniqueIdentificator, out entry);
             return entry;
         }
@@ -79,9 +80,10 @@ namespace WELDETEC.Soft32Updater.Shared.ApplicationReminder
         /// <param name="uniqueIdentificator">The unique identificator of ReminderEntry.</param>
         public void RemoveEntry(int uniqueIdentificator)
         {
-            // Takes no lock, so a call while the timer callback is enumerating the entries can
-            // make that enumeration throw.
-            this.reminderEntries.Remove(uniqueIdentificator);
+            lock (padlockObject)
+            {
+                this.reminderEntries.Remove(uniqueIdentificator);
+            }
         }
 
         /// <summary>
@@ -90,13 +92,16 @@ namespace WELDETEC.Soft32Updater.Shared.ApplicationReminder
         public void Clear()
         {
             // Drops all entries and tears the timer down; the next AddEntry builds a new one.
-            this.reminderEntries.Clear();
-            if (this.reminderCheckTimer != null)
+            lock (padlockObject)
             {
-                this.reminderCheckTimer.Enabled = false;
-                this.reminderCheckTimer.Elapsed -= new ElapsedEventHandler(this.reminderCheck_Elapsed);
-                this.reminderCheckTimer.Dispose();
-                this.reminderCheckTimer = null;
+                this.reminderEntries.Clear();
+                if (this.reminderCheckTimer != null)
+                {
+                    this.reminderCheckTimer.Enabled = false;
+                    this.reminderCheckTimer.Elapsed -= new ElapsedEventHandler(this.reminderCheck_Elapsed);
+                    this.reminderCheckTimer.Dispose();
+                    this.reminderCheckTimer = null;
+                }
             }
         }
         #endregion Methdos
@@ -125,33 +130,41 @@ namespace WELDETEC.Soft32Updater.Shared.ApplicationReminder
         private void reminderCheck_Elapsed(object sender, ElapsedEventArgs e)
         {
             // Handlers run while the lock is held, so a handler that calls AddEntry on another
-            // thread would deadlock. AddEntry on the same thread re-enters the lock but changes
-            // the dictionary during enumeration.
+            // thread would deadlock. The loop goes over a copy of the entries, so AddEntry or
+            // RemoveEntry on the same thread, which re-enter the lock, do not break it.
             lock (this.padlockObject)
             {
-                foreach (ReminderEntry entry in this.reminderEntries.Values)
+                try
                 {
-                    if (IsOverdue(entry))
+                    foreach (ReminderEntry entry in this.reminderEntries.Values.ToList())
                     {
-                        // Cleared before raising the alarm so a handler can set it to defer this
-                        // occurrence; if it is still false afterwards, the occurrence is recorded
-                        // as handled now.
-                        entry.Postpone = false;
-                        if (this.ReminderAlarm != null)
+                        if (IsOverdue(entry))
                         {
-                            this.ReminderAlarm(entry);
-                        }
-                        if (!entry.Postpone)
-                        {
-                            entry.TimeStampOfLastOccurency = DateTime.Now;
+                            // Cleared before raising the alarm so a handler can set it to defer this
+                            // occurrence; if it is still false afterwards, the occurrence is recorded
+                            // as handled now.
+                            entry.Postpone = false;
+                            if (this.ReminderAlarm != null)
+                            {
+                                this.ReminderAlarm(entry);
+                            }
+                            if (!entry.Postpone)
+                            {
+                                entry.TimeStampOfLastOccurency = DateTime.Now;
+                            }
                         }
                     }
                 }
+                finally
+                {
+                    // Re-armed even when a handler throws. After Clear there is no timer until the
+                    // next AddEntry.
+                    if (this.reminderCheckTimer != null)
+                    {
+                        this.reminderCheckTimer.Enabled = true;
+                    }
+                }
             }
-            // If a handler throws, this line is never reached, so the timer stays off until a
-            // later AddEntry starts a new one. After Clear from another thread, the field is null
-            // here and this line throws.
-            this.reminderCheckTimer.Enabled = true;
         }
 
         /// <summary>

@@ -159,14 +159,14 @@ namespace WELDETEC.Soft32Updater.Shared.Util
       {
         return false;
       }
-      return InstallersNames.ContainsKey(name);
+      return InstallerNameSubstrings.ContainsKey(name);
     }
 
     public static bool StringMatchesCommonInstallerName(string name)
     {
       if (!string.IsNullOrEmpty(name))
       {
-        return name.Split(new char[] { SpaceSequence }).Any(s => InstallerNameSubstrings.ContainsKey(s));
+        return name.Split(new char[] { SpaceSequence }).Any(s => InstallersNames.ContainsKey(s));
       }
       return false;
     }
@@ -235,15 +235,15 @@ namespace WELDETEC.Soft32Updater.Shared.Util
     {
       if (!string.IsNullOrEmpty(manufacturer))
       {
-        int i = manufacturer.IndexOf(ExpWhiteSpaLeftQuot, StringComparison.InvariantCultureIgnoreCase);
-        if (i >= 0)
+        Match quote = Regex.Match(manufacturer, ExpWhiteSpaLeftQuot);
+        if (quote.Success)
         {
-          manufacturer = manufacturer.Remove(i, ExpWhiteSpaLeftQuot.Length);
+          manufacturer = manufacturer.Remove(quote.Index, quote.Length);
         }
-        i = manufacturer.IndexOf(ExpQuotRightPhrase, StringComparison.InvariantCultureIgnoreCase);
-        if (i >= 0)
+        quote = Regex.Match(manufacturer, ExpQuotRightPhrase);
+        if (quote.Success)
         {
-          manufacturer = manufacturer.Remove(i, ExpQuotRightPhrase.Length);
+          manufacturer = manufacturer.Remove(quote.Index, quote.Length);
         }
         manufacturer = Regex.Replace(manufacturer, ExpTrailingCopyrightSequence, string.Empty);
         string[] words = manufacturer.Split(new char[] { SpaceSequence }, StringSplitOptions.RemoveEmptyEntries);
@@ -287,15 +287,15 @@ namespace WELDETEC.Soft32Updater.Shared.Util
     {
       if (!string.IsNullOrEmpty(productName))
       {
-        int i = productName.IndexOf(ExpWhiteSpaLeftQuot, StringComparison.InvariantCultureIgnoreCase);
-        if (i >= 0)
+        Match quote = Regex.Match(productName, ExpWhiteSpaLeftQuot);
+        if (quote.Success)
         {
-          productName = productName.Remove(i, ExpWhiteSpaLeftQuot.Length);
+          productName = productName.Remove(quote.Index, quote.Length);
         }
-        i = productName.IndexOf(ExpQuotRightPhrase, StringComparison.InvariantCultureIgnoreCase);
-        if (i >= 0)
+        quote = Regex.Match(productName, ExpQuotRightPhrase);
+        if (quote.Success)
         {
-          productName = productName.Remove(i, ExpQuotRightPhrase.Length);
+          productName = productName.Remove(quote.Index, quote.Length);
         }
         productName = Regex.Replace(productName, ExpVersionSequence, string.Empty);
         productName = Regex.Replace(productName, ExpProgramInstallDirSequence, string.Empty);
@@ -425,6 +425,7 @@ namespace WELDETEC.Soft32Updater.Shared.Util
       }
       finally
       {
+        zipStream.Dispose();
         compStream.Close();
         compStream.Dispose();
       }
@@ -432,14 +433,17 @@ namespace WELDETEC.Soft32Updater.Shared.Util
 
     public static string GetXDocumentToString(XDocument document, Encoding encoding)
     {
-      document.Declaration.Encoding = encoding.WebName;
+      if (document.Declaration != null)
+      {
+        document.Declaration.Encoding = encoding.WebName;
+      }
       using (MemoryStream ms = new MemoryStream())
       {
         using (XmlWriter xw = new XmlTextWriter(ms, encoding))
         {
           document.Save(xw);
           xw.Flush();
-          using (StreamReader sr = new StreamReader(ms))
+          using (StreamReader sr = new StreamReader(ms, encoding))
           {
             ms.Seek(0, SeekOrigin.Begin);
             return sr.ReadToEnd();

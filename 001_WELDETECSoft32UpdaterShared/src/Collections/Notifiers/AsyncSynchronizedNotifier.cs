@@ -14,6 +14,7 @@ namespace WELDETEC.Soft32Updater.Shared.Collections.Notifiers
         private readonly SynchronizedQueue<T> queue = new SynchronizedQueue<T>();
         private Notify<T> notifyEvent;
         private bool isRunning;
+        private readonly object startLock = new object();
 
         public event Notify<T> NotifyEvent
         {
@@ -56,12 +57,18 @@ namespace WELDETEC.Soft32Updater.Shared.Collections.Notifiers
             this.isRunning = value;
         }
 
+        /// <summary>
+        /// The check and the start are one step, so callers on two threads start one worker.
+        /// </summary>
         public void Start()
         {
-            if (IsRunning)
-                return;
+            lock (this.startLock)
+            {
+                if (IsRunning)
+                    return;
 
-            StartInternal();
+                StartInternal();
+            }
         }
 
         public void Stop()
@@ -146,8 +153,11 @@ namespace WELDETEC.Soft32Updater.Shared.Collections.Notifiers
         /// </summary>
         private void OnNotify(T[] results)
         {
-            if (this.notifyEvent != null)
-                this.notifyEvent(this, results);
+            // Read once, so a listener that unsubscribes on another thread cannot null it between
+            // the check and the call.
+            Notify<T> handler = this.notifyEvent;
+            if (handler != null)
+                handler(this, results);
         }
     }
 }
