@@ -110,6 +110,35 @@ public class ScanTests : IDisposable
     }
 
     [Fact]
+    public void ASearchStartedAgainReportsOnceWithAllItFinds()
+    {
+        foreach (ISearcherInterface searcher in new ISearcherInterface[] { new UninstallSearcherR(), new AppPathsSearcherR(), new StartUpSearcherR(), new QuickLaunchSearcherW() })
+        {
+            var reports = new List<int>();
+            var reported = new ManualResetEventSlim();
+            searcher.SetCallbackMethod(list => { lock (reports) reports.Add(list.Count); reported.Set(); });
+            searcher.Start(true);
+            searcher.Start(true);
+            reported.Wait(TimeSpan.FromSeconds(20));
+            Thread.Sleep(500);
+            lock (reports)
+                Assert.True(reports.Count == 1 && reports[0] > 0, searcher + ": " + string.Join(",", reports));
+        }
+    }
+
+    [Fact]
+    public void RegistrySearchersReportOnTheCallersThread()
+    {
+        foreach (ISearcherInterface searcher in new ISearcherInterface[] { new UninstallSearcherR(), new AppPathsSearcherR() })
+        {
+            List<IProductInfo> found = null;
+            searcher.SetCallbackMethod(list => found = list);
+            searcher.Start(false);
+            Assert.NotEmpty(found);
+        }
+    }
+
+    [Fact]
     public void StoppedScanCallsBackNothing()
     {
         var searcher = new ProductSearcher();

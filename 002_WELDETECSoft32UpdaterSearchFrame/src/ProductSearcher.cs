@@ -35,6 +35,11 @@ namespace WELDETEC.Soft32Updater.SearchFramework
         private int _iterationNumber;
 
         /// <summary>
+        ///     Guards the count of finished searchers
+        /// </summary>
+        private readonly object _iterationLock = new object();
+
+        /// <summary>
         ///     Поиск был прерван
         /// </summary>
         private bool _bCanceled;
@@ -288,9 +293,12 @@ namespace WELDETEC.Soft32Updater.SearchFramework
                 InternalAdd(foundProducts, foundProducts[0].Priority);
             }
 
-            // Read and write are separate steps with no lock, so two children reporting at the
-            // same moment can both read the same value and one completion can be lost.
-            IterationNumber(IterationNumber() + 1);
+            // Read and write are one step under the lock, so two children reporting at the same
+            // moment are both counted.
+            lock (_iterationLock)
+            {
+                IterationNumber(IterationNumber() + 1);
+            }
         }
 
         private void InternalAdd(List<IProductInfo> foundProducts, ItemPriority priority)

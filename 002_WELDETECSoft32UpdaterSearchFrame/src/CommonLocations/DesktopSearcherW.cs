@@ -38,6 +38,13 @@ namespace WELDETEC.Soft32Updater.SearchFramework.CommonLocations
             // them would leave the new search cancelled before it begins.
             Stop();
 
+            // The aborted thread has to end before the flag is reset; otherwise its finally block
+            // could still report, into this search's list.
+            if (thread != null)
+            {
+                thread.Join();
+            }
+
             _shutDown = false;
             _results.Clear();
 

@@ -36,6 +36,13 @@ namespace WELDETEC.Soft32Updater.SearchFramework.CommonLocations
             }
             // Must come before _shutDown is reset, since Stop sets it to true.
             Stop();
+
+            // The aborted thread has to end before the flag is reset; otherwise its finally block
+            // could still report, into this search's list.
+            if (thread != null)
+            {
+                thread.Join();
+            }
             _shutDown = false;
             _results.Clear();
 

@@ -30,6 +30,12 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
         /// </summary>
         private bool isCanceled;
 
+        /// <summary>
+        /// Counts the runs started, so that the completion of a run that a later Start replaced
+        /// does not report.
+        /// </summary>
+        private int searchNumber;
+
 
         /// <summary>
         ///     Метод обратного вызова
@@ -69,6 +75,7 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
                 }
 
                 GetAppPathsFileNames();
+                e.Result = e.Argument;
             };
 
             //Включаем событие окончания поиска программ
@@ -77,6 +84,12 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
                 // When cancelled, the callback is never called, so the parent never counts this
                 // searcher as finished and never sends results.
                 if (e.Cancelled)
+                {
+                    return;
+                }
+                // Nor is it called for a run that a later Start replaced; a run that failed has no
+                // number and still reports.
+                if (e.Error == null && (int)e.Result != searchNumber)
                 {
                     return;
                 }
@@ -96,9 +109,13 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
                 throw new InvalidOperationException("Не задан обработчик результата поиска");
             }
 
-            // Any earlier run is cancelled first. That sets isCanceled, which is then cleared so
-            // this run can report.
+            // Any earlier run is cancelled, and ends, first. That sets isCanceled, which is then
+            // cleared so this run can report.
             Stop();
+            while (_backgroundWorker.IsBusy)
+            {
+                System.Threading.Thread.Sleep(10);
+            }
 
             isCanceled = false;
 
@@ -106,11 +123,10 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
 
             if (multiThreaded)
             {
-                // If the previous worker is still busy after the cancel request, no new run starts
-                // and this call produces no report.
+                // The previous worker has finished above, so a new run starts here.
                 if (!_backgroundWorker.IsBusy)
                 {
-                    _backgroundWorker.RunWorkerAsync();
+                    _backgroundWorker.RunWorkerAsync(++searchNumber);
                 }
             }
             else
@@ -162,20 +178,20 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
         {
             // Cancellation is checked between the slow steps: registry read, file inspection, and
             // the final list update.
-            if (_backgroundWorker.CancellationPending) return;
+            if (isCanceled) return;
 
 
             List<AppPathsItem> appPathsItems =
                 new List<AppPathsItem>(GetLocationFileNames());
 
 
-            if (_backgroundWorker.CancellationPending) return;
+            if (isCanceled) return;
 
 
             IEnumerable<IProductInfo> appsPathsProductInfos = ConvertToUnInstallInformation(appPathsItems);
 
 
-            if (_backgroundWorker.CancellationPending) return;
+            if (isCanceled) return;
 
 
             // The list is filled only at the end, so a cancelled run leaves it empty rather than
@@ -206,10 +222,10 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
             {
                 if (localMachineKey != null)
                 {
-                    // Each subkey is opened lazily inside the query, and these handles are not
-                    // closed here; ToList forces all reads while the parent key is still open.
+                    // Each subkey is opened here, while the parent key is still open, and closed
+                    // once its values are read.
                     IEnumerable<Tuple<string, Microsoft.Win32.RegistryKey>> appsPathsKeys =
-                        localMachineKey.GetSubKeyNames().Select(s => new Tuple<string, Microsoft.Win32.RegistryKey>(s, localMachineKey.OpenSubKey(s)));
+                        localMachineKey.GetSubKeyNames().Select(s => new Tuple<string, Microsoft.Win32.RegistryKey>(s, localMachineKey.OpenSubKey(s))).ToList();
 
 
                     // Missing Default or Path values become empty strings through
@@ -225,6 +241,10 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
                                                                         CultureInfo.InvariantCulture)
                                                                    }
                                                               ).ToList();
+                    foreach (Tuple<string, Microsoft.Win32.RegistryKey> k in appsPathsKeys)
+                    {
+                        k.Item2.Dispose();
+                    }
                 }
             }
             return appsPathsItems;

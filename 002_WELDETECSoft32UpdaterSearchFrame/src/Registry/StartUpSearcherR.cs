@@ -30,6 +30,12 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
         private bool cancellationPending;
 
         /// <summary>
+        /// Counts the runs started, so that the completion of a run that a later Start replaced
+        /// does not report.
+        /// </summary>
+        private int searchNumber;
+
+        /// <summary>
         /// Stores a list with the search results.
         /// </summary>
         private readonly List<IProductInfo> results = new List<IProductInfo>();
@@ -66,6 +72,7 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
                                             else
                                             {
                                                 this.PerformSearch();
+                                                by.Result = by.Argument;
                                             }
 
                                             #endregion Method Implementation
@@ -94,19 +101,22 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
                 throw new InvalidOperationException(Resources.ErrorCallbackProcedureNotSet);
             }
 
-            // Any running search is asked to cancel before state is reset. The flag is then
-            // cleared again so that this new run can report its results.
+            // Any running search is asked to cancel, and ends, before state is reset. The flag is
+            // then cleared again so that this new run can report its results.
             this.Stop();
+            while (this.searchWorker.IsBusy)
+            {
+                System.Threading.Thread.Sleep(10);
+            }
             this.cancellationPending = false;
             this.results.Clear();
 
             if (multiThreaded)
             {
-                // If the previous worker has not finished yet, no new run starts here. That run
-                // was just asked to cancel, so it will not report either.
+                // The previous worker has finished above, so a new run starts here.
                 if (!this.searchWorker.IsBusy)
                 {
-                    this.searchWorker.RunWorkerAsync();
+                    this.searchWorker.RunWorkerAsync(++this.searchNumber);
                 }
             }
             else
@@ -164,8 +174,9 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
         private void SearchWorkerRunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
         {
             // The completion event is raised on the thread that started the worker. The callback
-            // is skipped when the worker ended because of cancellation.
-            if (!e.Cancelled)
+            // is skipped when the worker ended because of cancellation, or when a later Start
+            // replaced this run; a run that failed has no number and still reports.
+            if (!e.Cancelled && (e.Error != null || (int)e.Result == this.searchNumber))
             {
                 this.ShowResults();
             }
@@ -263,13 +274,13 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
             {
                 if (subKey != null)
                 {
-                    var regEntries2 = from regEntry in subKey.GetSubKeyNames()
+                    var regEntries2 = (from regEntry in subKey.GetSubKeyNames()
                                       select
                                           new
                                               {
                                                   RegEntry = regEntry,
                                                   RegValue = subKey.OpenSubKey(regEntry)
-                                              };
+                                              }).ToList();
 
                     // ReSharper disable AccessToDisposedClosure
                     regEntries.AddRange(from s in regEntries2
@@ -279,6 +290,10 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
                                                            s.RegValue.GetValue(RegistryNames.StartUpDisabled.Command),
                                                            CultureInfo.InvariantCulture)
                                                    });
+                    foreach (var s in regEntries2)
+                    {
+                        s.RegValue.Dispose();
+                    }
                     // ReSharper restore AccessToDisposedClosure
                 }
             }

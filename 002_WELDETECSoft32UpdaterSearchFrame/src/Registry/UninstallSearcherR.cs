@@ -31,6 +31,12 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
         private bool cancellationPending;
 
         /// <summary>
+        /// Counts the runs started, so that the completion of a run that a later Start replaced
+        /// does not report.
+        /// </summary>
+        private int searchNumber;
+
+        /// <summary>
         /// Stores a list with the search results.
         /// </summary>
         private readonly List<IProductInfo> results = new List<IProductInfo>();
@@ -67,6 +73,7 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
                                             else
                                             {
                                                 this.PerformSearch();
+                                                by.Result = by.Argument;
                                             }
 
                                             #endregion Method Implementation
@@ -95,19 +102,22 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
                 throw new InvalidOperationException(Resources.ErrorCallbackProcedureNotSet);
             }
 
-            // Any running search is asked to cancel before state is reset. The flag is then
-            // cleared again so that this new run can report its results.
+            // Any running search is asked to cancel, and ends, before state is reset. The flag is
+            // then cleared again so that this new run can report its results.
             this.Stop();
+            while (this.searchWorker.IsBusy)
+            {
+                System.Threading.Thread.Sleep(10);
+            }
             this.cancellationPending = false;
             this.results.Clear();
 
             if (multiThreaded)
             {
-                // If the previous worker has not finished yet, no new run starts here. That run
-                // was just asked to cancel, so it will not report either.
+                // The previous worker has finished above, so a new run starts here.
                 if (!this.searchWorker.IsBusy)
                 {
-                    this.searchWorker.RunWorkerAsync();
+                    this.searchWorker.RunWorkerAsync(++this.searchNumber);
                 }
             }
             else
@@ -165,8 +175,9 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
         private void SearchWorkerRunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
         {
             // The completion event is raised on the thread that started the worker. The callback
-            // is skipped when the worker ended because of cancellation.
-            if (!e.Cancelled)
+            // is skipped when the worker ended because of cancellation, or when a later Start
+            // replaced this run; a run that failed has no number and still reports.
+            if (!e.Cancelled && (e.Error != null || (int)e.Result == this.searchNumber))
             {
                 this.ShowResults();
             }
@@ -243,8 +254,9 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
             // Get larger Wow list; add it to the normal, non-wow, result list.
             bool is64Bitos = OsTargetPlatform.Is64BitOperatingSystem();
 
-            // The 32-bit view is read only on a 64-bit system, and its items are the only ones
-            // marked with ProgramIsX64 set to true.
+            // The program runs as a 32-bit process, so the reads above see the 32-bit view. The
+            // 64-bit view is read only on a 64-bit system, and its items are the only ones marked
+            // with ProgramIsX64 set to true.
             if (is64Bitos)
             {
                 IEnumerable<UninstallItem> tempResult3 = GetUninstallRegLocalMachineWow();
@@ -269,12 +281,11 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
             {
                 if (subKey != null)
                 {
-                    // The query is deferred. Each subkey is opened only when the ToList below
-                    // enumerates it, which still happens inside the using block, so subKey is
-                    // open.
-                    var regValues = from regEntry in subKey.GetSubKeyNames()
+                    // Each subkey is opened here, inside the using block while subKey is open, and
+                    // closed once its values are read.
+                    var regValues = (from regEntry in subKey.GetSubKeyNames()
                                    select
-                                       new { RegEntry = regEntry, RegValue = subKey.OpenSubKey(regEntry) };
+                                       new { RegEntry = regEntry, RegValue = subKey.OpenSubKey(regEntry) }).ToList();
                     result = (from s in regValues
                               select new UninstallItem()
                                          {
@@ -296,6 +307,10 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
                                              InstallPath = Convert.ToString(s.RegValue.GetValue(RegistryNames.Uninstall.InstallLocation), CultureInfo.InvariantCulture),
                                              ProgramIsX64 = false
                                          }).ToList();
+                    foreach (var s in regValues)
+                    {
+                        s.RegValue.Dispose();
+                    }
                 }
             }
 
@@ -317,9 +332,9 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
             {
                 if (subKey != null)
                 {
-                    var regValues = from regEntry in subKey.GetSubKeyNames()
+                    var regValues = (from regEntry in subKey.GetSubKeyNames()
                                     select
-                                        new { RegEntry = regEntry, RegValue = subKey.OpenSubKey(regEntry) };
+                                        new { RegEntry = regEntry, RegValue = subKey.OpenSubKey(regEntry) }).ToList();
                     // The query is enumerated by ToList inside the using block, so subKey is still
                     // open while each subkey is read.
                     result = (from s in regValues
@@ -340,6 +355,10 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
                                              InstallPath = Convert.ToString(s.RegValue.GetValue(RegistryNames.Uninstall.InstallLocation), CultureInfo.InvariantCulture),
                                              ProgramIsX64 = false
                                          }).ToList();
+                    foreach (var s in regValues)
+                    {
+                        s.RegValue.Dispose();
+                    }
                 }
             }
 
