@@ -114,10 +114,13 @@ public class ScanTests : IDisposable
     {
         foreach (ISearcherInterface searcher in new ISearcherInterface[] { new UninstallSearcherR(), new AppPathsSearcherR(), new StartUpSearcherR(), new QuickLaunchSearcherW() })
         {
+            // Reports of the first run that come before the second Start are its own.
             var reports = new List<int>();
+            bool again = false;
             var reported = new ManualResetEventSlim();
-            searcher.SetCallbackMethod(list => { lock (reports) reports.Add(list.Count); reported.Set(); });
+            searcher.SetCallbackMethod(list => { lock (reports) if (again) { reports.Add(list.Count); reported.Set(); } });
             searcher.Start(true);
+            lock (reports) again = true;
             searcher.Start(true);
             reported.Wait(TimeSpan.FromSeconds(20));
             Thread.Sleep(500);

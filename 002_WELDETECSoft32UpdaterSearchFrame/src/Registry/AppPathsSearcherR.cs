@@ -112,6 +112,7 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
             // Any earlier run is cancelled, and ends, first. That sets isCanceled, which is then
             // cleared so this run can report.
             Stop();
+            searchNumber++;
             while (_backgroundWorker.IsBusy)
             {
                 System.Threading.Thread.Sleep(10);
@@ -126,7 +127,7 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
                 // The previous worker has finished above, so a new run starts here.
                 if (!_backgroundWorker.IsBusy)
                 {
-                    _backgroundWorker.RunWorkerAsync(++searchNumber);
+                    _backgroundWorker.RunWorkerAsync(searchNumber);
                 }
             }
             else

@@ -105,6 +105,7 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
             // Any running search is asked to cancel, and ends, before state is reset. The flag is
             // then cleared again so that this new run can report its results.
             this.Stop();
+            this.searchNumber++;
             while (this.searchWorker.IsBusy)
             {
                 System.Threading.Thread.Sleep(10);
@@ -117,7 +118,7 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
                 // The previous worker has finished above, so a new run starts here.
                 if (!this.searchWorker.IsBusy)
                 {
-                    this.searchWorker.RunWorkerAsync(++this.searchNumber);
+                    this.searchWorker.RunWorkerAsync(this.searchNumber);
                 }
             }
             else
