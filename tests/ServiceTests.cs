@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Security;
 using System.Reflection;
 using System.ServiceModel;
 using System.ServiceModel.Configuration;
@@ -79,5 +81,12 @@ public class ServiceTests
         }
         Assert.Null(new Soft32WCFClient().GetLastAppRelease(User()));
         Assert.False(new WebClientHelper(false).DownloadFile("http://127.0.0.1:1/missing", file + ".copy"));
+
+        // The service's certificate is pinned; a download from another host keeps the default check.
+        var client = (ClientSection)ConfigurationManager.GetSection("system.serviceModel/client");
+        var check = ServicePointManager.ServerCertificateValidationCallback;
+        Assert.False(check(WebRequest.Create("https://" + client.Endpoints[0].Address.Host + "/"), null, null, SslPolicyErrors.None));
+        Assert.True(check(WebRequest.Create("https://downloads.example/setup.exe"), null, null, SslPolicyErrors.None));
+        Assert.False(check(WebRequest.Create("https://downloads.example/setup.exe"), null, null, SslPolicyErrors.RemoteCertificateNameMismatch));
     }
 }

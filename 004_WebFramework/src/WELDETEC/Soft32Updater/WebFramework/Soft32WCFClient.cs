@@ -5,10 +5,12 @@ using WELDETEC.Soft32Updater.Shared.WCFData.MatchData;
 using WELDETEC.Soft32Updater.WebFramework.Soft32WcfService;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Net;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.ServiceModel;
+using System.ServiceModel.Configuration;
 
 namespace WELDETEC.Soft32Updater.WebFramework
 {
@@ -27,9 +29,9 @@ namespace WELDETEC.Soft32Updater.WebFramework
 		/// </summary>
 		static Soft32WCFClient()
 		{
-			// The handler is added to the process-wide ServicePointManager, so it decides
-			// certificate acceptance for every HTTPS connection in the AppDomain, not only this
-			// service. It runs once per AppDomain because it sits in the static constructor;
+			// The handler is added to the process-wide ServicePointManager, so it is asked about
+			// every HTTPS connection in the AppDomain; it pins only this service's hosts and
+			// leaves the others to the default check. It runs once per AppDomain because it sits in the static constructor;
 			// moving it to the instance constructor would stack one handler per client created.
 			ServicePointManager.ServerCertificateValidationCallback +=
 				new RemoteCertificateValidationCallback(ValidateServerCertificateCallback);
@@ -53,6 +55,13 @@ namespace WELDETEC.Soft32Updater.WebFramework
 		/// <returns>True if certificate fingerprint matches a valid fingerprint.</returns>
 		private static bool ValidateServerCertificateCallback(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
 		{
+			// A connection to any other host, such as a download, keeps the default check.
+			HttpWebRequest request = sender as HttpWebRequest;
+			if (request == null || !IsServiceHost(request.RequestUri.Host))
+			{
+				return sslPolicyErrors == SslPolicyErrors.None;
+			}
+
 			// If no certificate was provided, reject
 			if (certificate == null)
 			{
@@ -63,10 +72,10 @@ namespace WELDETEC.Soft32Updater.WebFramework
 
 			// Hash certificate and check if the hash string can be found.
 			string hashString = certificate.GetCertHashString();
-			// The decision rests only on the certificate's hash string, so sslPolicyErrors and the
-			// chain are never consulted. A certificate whose hash matches is accepted even when
-			// name or chain checks fail, and any other certificate is rejected even when it is
-			// otherwise valid.
+			// For the service the decision rests only on the certificate's hash string, so
+			// sslPolicyErrors and the chain are not consulted. A certificate whose hash matches is
+			// accepted even when name or chain checks fail, and any other certificate is rejected
+			// even when it is otherwise valid.
 			if (ServiceClient.ValidateCertificate(hashString))
 			{
 				// All OK.
@@ -74,6 +83,25 @@ namespace WELDETEC.Soft32Updater.WebFramework
 			}
 
 			// Reject
+			return false;
+		}
+
+		/// <summary>
+		/// Whether host is the host of a service endpoint in the config file.
+		/// </summary>
+		private static bool IsServiceHost(string host)
+		{
+			ClientSection clientSection = ConfigurationManager.GetSection("system.serviceModel/client") as ClientSection;
+			if (clientSection != null)
+			{
+				foreach (ChannelEndpointElement endpoint in clientSection.Endpoints)
+				{
+					if (endpoint.Address != null && string.Equals(endpoint.Address.Host, host, StringComparison.OrdinalIgnoreCase))
+					{
+						return true;
+					}
+				}
+			}
 			return false;
 		}
 

@@ -12,8 +12,9 @@ namespace WELDETEC.Soft32Updater.WebFramework {
         private readonly WebClient webClient;
         
         /// <summary>
-        /// The shared client goes through the system proxy, and warm-up runs on a pool thread, so
-        /// the constructor returns before that request finishes.
+        /// The shared client goes through the system proxy, and warm-up starts from a pool thread as
+        /// an asynchronous request, so the constructor returns before that request finishes and the
+        /// client reports itself busy while it runs.
         /// </summary>
         public WebClientHelper(bool warmWebClient) {
             var proxyWClient = new WebClient { Proxy = WebRequest.GetSystemWebProxy() };
@@ -40,6 +41,8 @@ namespace WELDETEC.Soft32Updater.WebFramework {
                 } catch {
                     // Any failure is reported as false and the exception is dropped.
                     result = false;
+                } finally {
+                    wClient.Dispose();
                 }
             } else {
                 WebClientHelper wcHelper2 = new WebClientHelper(false);
@@ -102,7 +105,9 @@ namespace WELDETEC.Soft32Updater.WebFramework {
             if(!this.webClient.IsBusy) {
                 try {
                     // Failures are ignored because this request only serves to warm up the client.
-                    this.webClient.DownloadData(ApplicationData.WebAddresses.Soft32Home);
+                    // It is asynchronous so that IsBusy is true while it runs, and the other calls
+                    // then go to a fresh helper instead of clashing with it.
+                    this.webClient.DownloadDataAsync(new Uri(ApplicationData.WebAddresses.Soft32Home));
                 } catch {
                     //ignore errors
                 }
