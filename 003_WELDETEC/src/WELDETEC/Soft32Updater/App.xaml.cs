@@ -701,8 +701,11 @@ namespace WELDETEC.Soft32Updater
 
     private static System.Drawing.Icon LoadNotifyIcon(string resourceUri)
     {
-      var stream = typeof(App).Assembly.GetManifestResourceStream(resourceUri);
-      return System.Drawing.Icon.FromHandle(new Bitmap(stream).GetHicon());
+      // The icon owns its handle, so an icon that is replaced releases it.
+      using (var stream = typeof(App).Assembly.GetManifestResourceStream(resourceUri))
+      {
+        return new System.Drawing.Icon(stream);
+      }
     }
 
     private void OnApplicationStateChanged(Shared.ApplicationSettings.ApplicationState oldValue, Shared.ApplicationSettings.ApplicationState newValue)

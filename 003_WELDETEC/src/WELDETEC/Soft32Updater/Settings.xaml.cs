@@ -223,12 +223,14 @@ namespace WELDETEC.Soft32Updater {
             selfUpdateButton.Dispatcher.Invoke(() => {
                 if (GetLatestRelease() != null) {
                     // Enabled only when the server version is strictly newer than this file
-                    // version; an equal version counts as up to date.
-                    if (GetLatestRelease().Version > ApplicationData.ApplicationVersion.FileVersion) {
+                    // version; an equal version counts as up to date. With no known version (see
+                    // LoadWindowProperties) any release is newer.
+                    var fileVersion = ApplicationData.ApplicationVersion == null ? null : ApplicationData.ApplicationVersion.FileVersion;
+                    if (GetLatestRelease().Version > fileVersion) {
                         selfUpdateButton.Content = string.Format(ApplicationData.UIMessages.SettingsSelfApplicationUpdateAvailable, GetLatestRelease().Version);
                         selfUpdateButton.IsEnabled = true;
                     } else {
-                        selfUpdateButton.Content = string.Format(ApplicationData.UIMessages.SettingsSelfApplicationUpdateUpToDate, ApplicationData.ApplicationVersion.FileVersion);
+                        selfUpdateButton.Content = string.Format(ApplicationData.UIMessages.SettingsSelfApplicationUpdateUpToDate, fileVersion);
                         selfUpdateButton.IsEnabled = false;
                     } // if ... else
                 } else {
