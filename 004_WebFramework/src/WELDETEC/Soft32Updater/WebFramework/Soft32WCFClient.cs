@@ -31,8 +31,9 @@ namespace WELDETEC.Soft32Updater.WebFramework
 		{
 			// The handler is added to the process-wide ServicePointManager, so it is asked about
 			// every HTTPS connection in the AppDomain; it pins only this service's hosts and
-			// leaves the others to the default check. It runs once per AppDomain because it sits in the static constructor;
-			// moving it to the instance constructor would stack one handler per client created.
+			// leaves the others to the default check. It runs once per AppDomain because it sits
+			// in the static constructor; moving it to the instance constructor would stack one
+			// handler per client created.
 			ServicePointManager.ServerCertificateValidationCallback +=
 				new RemoteCertificateValidationCallback(ValidateServerCertificateCallback);
 		}
