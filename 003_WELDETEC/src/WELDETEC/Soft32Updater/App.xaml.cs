@@ -49,10 +49,10 @@ namespace WELDETEC.Soft32Updater
     private NotifyIcon notifyIcon;
     private TrayClickDetector mouseManager;
 
-    private BalloonNotifier winForms2;
+    private BalloonNotifier balloonNotifier;
 
     private ContextMenu notifyContextMenu;
-    private MenuItem gotoPage, expandList, updatesAvailableItem, scanNowItem, scanInfo, exit, settingsItem, helpItem;
+    private MenuItem gotoPage, aboutItem, updatesAvailableItem, scanNowItem, scanInfo, exit, settingsItem, helpItem;
 
     private bool hasUnhandledExceptionOccured;
 
@@ -98,7 +98,7 @@ namespace WELDETEC.Soft32Updater
       }
     }
 
-    private void ApplicationSettings_(ApplicationSettings value)
+    private void SetApplicationSettings(ApplicationSettings value)
     {
       this.appSettings = value;
     }
@@ -108,7 +108,7 @@ namespace WELDETEC.Soft32Updater
       return appData;
     }
 
-    private static void ApplicationData_(ApplicationData value)
+    private static void SetAppData(ApplicationData value)
     {
       appData = value;
     }
@@ -147,8 +147,7 @@ namespace WELDETEC.Soft32Updater
       bool createdFirst;
       try
       {
-        var fname = "Global" + appMutexName;
-        appMutex = new Mutex(true, fname, out createdFirst);
+        appMutex = new Mutex(true, "Global" + appMutexName, out createdFirst);
       }
       catch
       {
@@ -158,8 +157,7 @@ namespace WELDETEC.Soft32Updater
       bool createdSecond;
       try
       {
-        var mname = @"Global\" + appMutexName;
-        appMutex2 = new Mutex(true, mname, out createdSecond);
+        appMutex2 = new Mutex(true, @"Global\" + appMutexName, out createdSecond);
       }
       catch
       {
@@ -209,10 +207,10 @@ namespace WELDETEC.Soft32Updater
     private void LoadApplicationData()
     {
       //setup persisted application data
-      ApplicationData_(ApplicationData.Load());
+      SetAppData(ApplicationData.Load());
 
       //setup persisted ApplicationSettings
-      ApplicationSettings_(ApplicationSettings.Load());
+      SetApplicationSettings(ApplicationSettings.Load());
 
       //setup the results page bridge
       Soft32ResultsPageCommunicator.SocketError += Soft32ResultsPageCommunicator_SocketError;
@@ -236,9 +234,7 @@ namespace WELDETEC.Soft32Updater
               UpdateNotifyContextMenuPopulateUpdatesAvailableList();
               UpdateNotifyIcon();
 
-              var u = UserInformation;
-              var wcf = new Soft32WCFClient();
-              wcf.RefreshDbPrograms(u, GetAppData().GetMatchResults());
+              new Soft32WCFClient().RefreshDbPrograms(UserInformation, GetAppData().GetMatchResults());
 
               break;
             }
@@ -301,12 +297,12 @@ namespace WELDETEC.Soft32Updater
         {
           var commands = Environment.GetCommandLineArgs();
           if (!commands.Any(c => c.Equals(ApplicationData.StartupParameters.Silent, StringComparison.InvariantCultureIgnoreCase)))
-            winForms2.ShowNotification(ApplicationEvent.InitialWelcomeMessage);
+            balloonNotifier.ShowNotification(ApplicationEvent.InitialWelcomeMessage);
 
           DoScan();
         }
         else if(ApplicationSettings.InstallationType == Shared.ApplicationSettings.InstallationType.AutoUpdate)
-          winForms2.ShowNotification(ApplicationEvent.AutoUpdateSuccess);
+          balloonNotifier.ShowNotification(ApplicationEvent.AutoUpdateSuccess);
 
         ApplicationSettings.FirstRun = false;
       }
@@ -332,8 +328,8 @@ namespace WELDETEC.Soft32Updater
         return;
       }
 
-      var c2 = new Soft32WCFClient();
-      var newClientId = c2.UpdateClientIdentifier(persistedId, newId);
+      var client = new Soft32WCFClient();
+      var newClientId = client.UpdateClientIdentifier(persistedId, newId);
 
       if (!string.IsNullOrEmpty(newClientId))
       {
@@ -377,10 +373,10 @@ namespace WELDETEC.Soft32Updater
     /// </summary>
     private void ApplicationUnhandledException(object sender, Exception e)
     {
-      winForms2.ShowNotification(ApplicationEvent.UnhandledException);
+      balloonNotifier.ShowNotification(ApplicationEvent.UnhandledException);
       System.Windows.Forms.Application.DoEvents();
 
-      while (winForms2.IsShowing())
+      while (balloonNotifier.IsShowing())
       {
         System.Windows.Forms.Application.DoEvents();
         Thread.Sleep(500);
@@ -404,8 +400,7 @@ namespace WELDETEC.Soft32Updater
 
     private bool OnApplicationUnhandledExceptionOccured(Exception e)
     {
-      var u = UserInformation;
-      var result = Soft32WCFClient.ReportProgramException(u, e);
+      var result = Soft32WCFClient.ReportProgramException(UserInformation, e);
 
       return result == WcfOperationState.OperationSucceeded;
     }
@@ -475,7 +470,7 @@ namespace WELDETEC.Soft32Updater
       updatesAvailableItem.Index = 1;
       notifyContextMenu.MenuItems.Add(updatesAvailableItem);
 
-      scanNowItem = new MenuItem(ApplicationData.UIMessages.StartScanMessage_ContextMenu, HandleScanResults);
+      scanNowItem = new MenuItem(ApplicationData.UIMessages.StartScanMessage_ContextMenu, HandleScanNowItemClick);
       scanNowItem.Index = 2;
       notifyContextMenu.MenuItems.Add(scanNowItem);
 
@@ -498,14 +493,14 @@ namespace WELDETEC.Soft32Updater
       helpItem.Index = 6;
       notifyContextMenu.MenuItems.Add(helpItem);
 
-      expandList = new MenuItem(ApplicationData.UIMessages.AboutMessage_ContextMenu, new EventHandler((a, b) =>
+      aboutItem = new MenuItem(ApplicationData.UIMessages.AboutMessage_ContextMenu, new EventHandler((a, b) =>
       {
         OpenSettingsWindow();
         settings.ShowPage(WELDETEC.Soft32Updater.Settings.SettingsPage.About);
         settings.Activate();
       }));
-      expandList.Index = 7;
-      notifyContextMenu.MenuItems.Add(expandList);
+      aboutItem.Index = 7;
+      notifyContextMenu.MenuItems.Add(aboutItem);
 
       notifyContextMenu.MenuItems.Add(new MenuItem(NotifyContextMenuSeparator) { Index = 8 });
 
@@ -513,11 +508,10 @@ namespace WELDETEC.Soft32Updater
       exit.Index = 9;
       notifyContextMenu.MenuItems.Add(exit);
 
-      winForms2 = new BalloonNotifier(notifyIcon);
-      winForms2.AddHandler(new Action<ApplicationEvent>(a =>
+      balloonNotifier = new BalloonNotifier(notifyIcon);
+      balloonNotifier.AddHandler(new Action<ApplicationEvent>(a =>
       {
-        var state = a;
-        switch (state)
+        switch (a)
         {
           case ApplicationEvent.InitialWelcomeMessage:
             OpenWelcomeMessagePage();
@@ -583,7 +577,7 @@ namespace WELDETEC.Soft32Updater
     /// <summary>
     /// context menu: scan now/stop scan
     /// </summary>
-    private void HandleScanResults(object sender, EventArgs e)
+    private void HandleScanNowItemClick(object sender, EventArgs e)
     {
       switch (ApplicationState)
       {
@@ -605,12 +599,12 @@ namespace WELDETEC.Soft32Updater
 
     private void OnSettingsWindowClosed(object sender, EventArgs e)
     {
-      settings.RemoveClosedHandler(SettingsOnSettingsChanged);
+      settings.RemoveSelfUpdateHandler(SettingsOnSelfUpdateRequested);
       settings.Closed -= OnSettingsWindowClosed;
       settings = null;
     }
 
-    private void SettingsOnSettingsChanged(object sender, EventArgs e)
+    private void SettingsOnSelfUpdateRequested(object sender, EventArgs e)
     {
       if(settings.GetLatestRelease() != null)
         PerformSoftwareUpdate(settings.GetLatestRelease());
@@ -621,9 +615,8 @@ namespace WELDETEC.Soft32Updater
       if (settings == null)
       {
         //first step at opening app settings page
-        var uInfo = UserInformation;
-        settings = new Settings(ApplicationSettings, uInfo);
-        settings.AddClosedHandler(SettingsOnSettingsChanged);
+        settings = new Settings(ApplicationSettings, UserInformation);
+        settings.AddSelfUpdateHandler(SettingsOnSelfUpdateRequested);
         settings.Closed += OnSettingsWindowClosed;
       }
     }
@@ -770,7 +763,6 @@ namespace WELDETEC.Soft32Updater
         if (searchSuccessful)//search request was successful
         {
           UpdateNotifyContextMenuPopulateUpdatesAvailableList();
-          var msg = string.Format(ApplicationData.UIMessages.AvailableUpdatesMessage_BalloonMessage, GetAppData().UpdatesCount);
           if ((ApplicationSettings.LaunchDownloadPageWhenUpdatesAreFound && updatesAvailableItem.MenuItems.Count > 1) || ApplicationSettings.InstallationType != Shared.ApplicationSettings.InstallationType.NotDefined)
           {
             DisplayLaunchResultsPageWindow(ReferralSource.None);
@@ -779,13 +771,13 @@ namespace WELDETEC.Soft32Updater
           ApplicationState = Shared.ApplicationSettings.ApplicationState.Idle;
 
           if (GetAppData().UpdatesCount > 0)
-            winForms2.ShowNotification(ApplicationEvent.OutdatedProgramsFound);
+            balloonNotifier.ShowNotification(ApplicationEvent.OutdatedProgramsFound);
           else
-            winForms2.ShowNotification(ApplicationEvent.AllProgramsAreUpToDate);
+            balloonNotifier.ShowNotification(ApplicationEvent.AllProgramsAreUpToDate);
         }
         else
         {
-          winForms2.ShowNotification(ApplicationEvent.ConnectionProblem);
+          balloonNotifier.ShowNotification(ApplicationEvent.ConnectionProblem);
         }
 
         ApplicationState = Shared.ApplicationSettings.ApplicationState.Idle;
@@ -798,7 +790,7 @@ namespace WELDETEC.Soft32Updater
       pSearcher.Start(true);
 
       if (ApplicationSettings.NotifyWhenScanStarts && ApplicationSettings.InstallationType == Shared.ApplicationSettings.InstallationType.NotDefined)
-        winForms2.ShowNotification(ApplicationEvent.ScanStarted);
+        balloonNotifier.ShowNotification(ApplicationEvent.ScanStarted);
     }
 
     private void StopScan()
@@ -903,21 +895,21 @@ namespace WELDETEC.Soft32Updater
     /// </summary>
     private bool SearchResultsHandler(List<IProductInfo> apps)
     {
-      var c = new Soft32WCFClient();
-      var u = UserInformation;
+      var client = new Soft32WCFClient();
+      var userInfo = UserInformation;
 
-      u.LUSK = Guid.NewGuid().ToString().Replace("-", string.Empty);
-      u.LastScan = DateTime.Now;
-      var result = c.ProcessMatches(apps, u);
+      userInfo.LUSK = Guid.NewGuid().ToString().Replace("-", string.Empty);
+      userInfo.LastScan = DateTime.Now;
+      var result = client.ProcessMatches(apps, userInfo);
 
       if (result == WcfOperationState.OperationSucceeded)
       {
-        var data = c.GetWCFResults();
+        var data = client.GetWCFResults();
         GetAppData().SetMatchResults(data);
 
         ApplicationSettings.LastScan = DateTime.Now;
 
-        ApplicationSettings.Lusk = Utils.GetMD5HashFromString(u.LUSK);
+        ApplicationSettings.Lusk = Utils.GetMD5HashFromString(userInfo.LUSK);
         Soft32ResultsPageCommunicator.Lusk = ApplicationSettings.Lusk;
 
         return true;
@@ -954,23 +946,22 @@ namespace WELDETEC.Soft32Updater
     {
       var wcfClient = new Soft32WCFClient();
 
-      var uInfo = this.UserInformation;
-      var releases = wcfClient.GetLastAppRelease(uInfo);
-      if (releases != null)
+      var release = wcfClient.GetLastAppRelease(this.UserInformation);
+      if (release != null)
       {
         ApplicationSettings.LastCheckedForUpdates = DateTime.Now;
         
         var assemblyVersion = ApplicationData.ApplicationVersion;
         if(assemblyVersion != null)
         {
-          if (assemblyVersion.FileVersion < releases.Version)
+          if (assemblyVersion.FileVersion < release.Version)
           {
             bool updateApp;
             if (ApplicationSettings.SelectedUpdateMode == Shared.ApplicationSettings.UpdateMode.DownloadUpdatesAutomatically)
               updateApp = true;
             else
             {
-              var updateMsg = string.Format(ApplicationData.UIMessages.ApplicationUpdateAvailable_MessageText, releases.Version);
+              var updateMsg = string.Format(ApplicationData.UIMessages.ApplicationUpdateAvailable_MessageText, release.Version);
 
               var result = System.Windows.Forms.MessageBox.Show(updateMsg, ApplicationData.UIMessages.ApplicationUpdateAvailable_MessageTitle, MessageBoxButtons.YesNo, MessageBoxIcon.Question);
               updateApp = (result == DialogResult.Yes);
@@ -978,7 +969,7 @@ namespace WELDETEC.Soft32Updater
 
             if (updateApp)
             {
-              PerformSoftwareUpdate(releases);
+              PerformSoftwareUpdate(release);
             }
           }
         }
@@ -1015,7 +1006,7 @@ namespace WELDETEC.Soft32Updater
         }
         catch
         {
-          winForms2.ShowNotification(ApplicationEvent.AutoUpdateError);
+          balloonNotifier.ShowNotification(ApplicationEvent.AutoUpdateError);
         }
       }
       finally
@@ -1045,7 +1036,7 @@ namespace WELDETEC.Soft32Updater
       }
       catch
       {
-        winForms2.ShowNotification(ApplicationEvent.BrowserOpenProblem);
+        balloonNotifier.ShowNotification(ApplicationEvent.BrowserOpenProblem);
       }
     }
 
@@ -1058,7 +1049,7 @@ namespace WELDETEC.Soft32Updater
       }
       catch
       {
-        winForms2.ShowNotification(ApplicationEvent.BrowserOpenProblem);
+        balloonNotifier.ShowNotification(ApplicationEvent.BrowserOpenProblem);
       }
     }
 
@@ -1067,13 +1058,13 @@ namespace WELDETEC.Soft32Updater
     /// </summary>
     private void SoftwareSupportRequestPage()
     {
-      var selectedProUpdIdQueryString = LinkTracking.GetQueryString(ReferralSource.ContextMenu_Support);
+      var referralQueryString = LinkTracking.GetQueryString(ReferralSource.ContextMenu_Support);
       string url;
 
-      if (string.IsNullOrEmpty(selectedProUpdIdQueryString))
+      if (string.IsNullOrEmpty(referralQueryString))
         url = ApplicationData.WebAddresses.Soft32UpdaterSupport;
       else
-        url = ApplicationData.WebAddresses.Soft32UpdaterSupport + "?" + selectedProUpdIdQueryString;
+        url = ApplicationData.WebAddresses.Soft32UpdaterSupport + "?" + referralQueryString;
 
       try
       {
@@ -1081,7 +1072,7 @@ namespace WELDETEC.Soft32Updater
       }
       catch
       {
-        winForms2.ShowNotification(ApplicationEvent.BrowserOpenProblem);
+        balloonNotifier.ShowNotification(ApplicationEvent.BrowserOpenProblem);
       }
     }
 
@@ -1094,7 +1085,7 @@ namespace WELDETEC.Soft32Updater
       }
       catch
       {
-        winForms2.ShowNotification(ApplicationEvent.BrowserOpenProblem);
+        balloonNotifier.ShowNotification(ApplicationEvent.BrowserOpenProblem);
       }
     }
 
@@ -1116,19 +1107,18 @@ namespace WELDETEC.Soft32Updater
       }
       catch
       {
-        winForms2.ShowNotification(ApplicationEvent.BrowserOpenProblem);
+        balloonNotifier.ShowNotification(ApplicationEvent.BrowserOpenProblem);
       }
     }
 
     private void RowBackgroundColoration(long[] ids, ReferralSource origin)
     {
-      var productIdQueryString = string.Empty;
+      var url = string.Empty;
 
       try
       {
-        productIdQueryString = System.Configuration.ConfigurationManager.AppSettings[ApplicationData.WebAddresses.Soft32QueryURL_ConfigName];
-        var url = string.Format(productIdQueryString, ApplicationSettings.ClientId);
-        productIdQueryString = url;
+        url = System.Configuration.ConfigurationManager.AppSettings[ApplicationData.WebAddresses.Soft32QueryURL_ConfigName];
+        url = string.Format(url, ApplicationSettings.ClientId);
 
         var queryStringCollection = new System.Collections.Specialized.NameValueCollection();
         if (ids.Length > 0)
@@ -1142,7 +1132,7 @@ namespace WELDETEC.Soft32Updater
 
         if (queryStringCollection.Count > 0)
         {
-          productIdQueryString = WebUtility2.AppendQueryStringToURL(productIdQueryString, queryStringCollection);
+          url = WebUtility2.AppendQueryStringToURL(url, queryStringCollection);
         }
 
         if (string.IsNullOrEmpty(ApplicationSettings.InstallationDetails))
@@ -1154,11 +1144,11 @@ namespace WELDETEC.Soft32Updater
             {
               if (queryStringCollection.Count > 0)
               {
-                productIdQueryString = productIdQueryString + "&" + valOrigin;
+                url = url + "&" + valOrigin;
               }
               else
               {
-                productIdQueryString = productIdQueryString + "?" + valOrigin;
+                url = url + "?" + valOrigin;
               }
             }
           }
@@ -1167,22 +1157,22 @@ namespace WELDETEC.Soft32Updater
         {
           if (queryStringCollection.Count > 0)
           {
-            productIdQueryString = productIdQueryString + "&" + ApplicationSettings.InstallationDetails;
+            url = url + "&" + ApplicationSettings.InstallationDetails;
           }
           else
           {
-            productIdQueryString = productIdQueryString + "?" + ApplicationSettings.InstallationDetails;
+            url = url + "?" + ApplicationSettings.InstallationDetails;
           }
         }
 
-        OpenInBrowser(productIdQueryString);
+        OpenInBrowser(url);
 
         ApplicationSettings.InstallationDetails = null;
         ApplicationSettings.InstallationType = Shared.ApplicationSettings.InstallationType.NotDefined;
       }
       catch
       {
-        winForms2.ShowNotification(ApplicationEvent.BrowserOpenProblem);
+        balloonNotifier.ShowNotification(ApplicationEvent.BrowserOpenProblem);
       }
     }
 
@@ -1194,18 +1184,18 @@ namespace WELDETEC.Soft32Updater
       }
       catch (Win32Exception)//ok, no default handler configured..
       {
-        var tmp = WELDETEC.Soft32Updater.Shared.Registry.InternetBrowsersEnumerator.GetRegisteredInternetBrowsers();
-        if(tmp != null && tmp.Length>0)
+        var browsers = WELDETEC.Soft32Updater.Shared.Registry.InternetBrowsersEnumerator.GetRegisteredInternetBrowsers();
+        if(browsers != null && browsers.Length>0)
         {
-          for (int i = 0; i < tmp.Length; i++)
+          for (int i = 0; i < browsers.Length; i++)
             try
             {
-              Process.Start(tmp[i].InstallLocation, url);
+              Process.Start(browsers[i].InstallLocation, url);
               break;
             }
             catch (Win32Exception)
             {
-              if (i == tmp.Length - 1)
+              if (i == browsers.Length - 1)
                 throw;
             }
         }
@@ -1244,11 +1234,11 @@ namespace WELDETEC.Soft32Updater
     /// </summary>
     private void StartAutoRestart()
     {
-      var pName = Path.Combine(ApplicationSettings.InstallLocation, ApplicationSettings.MainExeName);
+      var exePath = Path.Combine(ApplicationSettings.InstallLocation, ApplicationSettings.MainExeName);
 
       try
       {
-        Process.Start(pName, ApplicationData.StartupParameters.DelayedStart);
+        Process.Start(exePath, ApplicationData.StartupParameters.DelayedStart);
       }
       catch { }
 

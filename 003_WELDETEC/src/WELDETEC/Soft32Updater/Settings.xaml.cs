@@ -29,9 +29,9 @@ namespace WELDETEC.Soft32Updater {
         } // enum SettingsPage
         /// <summary>
         /// Raised when the self-update button is clicked; callers subscribe through
-        /// AddClosedHandler and RemoveClosedHandler rather than a public event.
+        /// AddSelfUpdateHandler and RemoveSelfUpdateHandler rather than a public event.
         /// </summary>
-        private EventHandler TopmostModeSwitched;
+        private EventHandler SelfUpdateRequested;
         /// <summary>
         /// Working copy edited by the controls; changes reach applicationSettings only when OK is
         /// pressed, so Cancel discards them.
@@ -80,8 +80,8 @@ namespace WELDETEC.Soft32Updater {
         /// Lock-free add: retries the compare-exchange until no other thread replaced the delegate
         /// between the read and the swap.
         /// </summary>
-        public void AddClosedHandler(EventHandler e) {
-            EventHandler handler = TopmostModeSwitched;
+        public void AddSelfUpdateHandler(EventHandler e) {
+            EventHandler handler = SelfUpdateRequested;
             EventHandler newHandler;
 
             do {
@@ -89,23 +89,23 @@ namespace WELDETEC.Soft32Updater {
                 var value = (EventHandler) Delegate.Combine(newHandler, e);
                 // CompareExchange returns the value it found; if that differs from the one
                 // combined, another thread won and the loop tries again.
-                handler = Interlocked.CompareExchange(ref TopmostModeSwitched, value, newHandler);
+                handler = Interlocked.CompareExchange(ref SelfUpdateRequested, value, newHandler);
             } while (handler != newHandler);
-        } // AddClosedHandler
+        } // AddSelfUpdateHandler
         /// <summary>
-        /// Same retry loop as AddClosedHandler, using Delegate.Remove; removing a handler that was
-        /// never added leaves the list unchanged.
+        /// Same retry loop as AddSelfUpdateHandler, using Delegate.Remove; removing a handler that
+        /// was never added leaves the list unchanged.
         /// </summary>
-        public void RemoveClosedHandler(EventHandler e) {
-            EventHandler handler = TopmostModeSwitched;
+        public void RemoveSelfUpdateHandler(EventHandler e) {
+            EventHandler handler = SelfUpdateRequested;
             EventHandler newHandler;
 
             do {
                 newHandler = handler;
                 var value = (EventHandler) Delegate.Remove(newHandler, e);
-                handler = Interlocked.CompareExchange(ref TopmostModeSwitched, value, newHandler);
+                handler = Interlocked.CompareExchange(ref SelfUpdateRequested, value, newHandler);
             } while (handler != newHandler);
-        } // RemoveClosedHandler
+        } // RemoveSelfUpdateHandler
         /// <summary>
         /// Selects the tab, focuses it and then shows the window; an undefined enum value throws
         /// before Show is called.
@@ -151,8 +151,7 @@ namespace WELDETEC.Soft32Updater {
             var version = ApplicationData.ApplicationVersion == null ? Properties.Resources.ApplicationSettings_LoadWindowProperties_0_2_0_0 : ApplicationData.ApplicationVersion.FileVersion.ToString();
             // The application name is passed twice because the format string uses it in two
             // places.
-            var aboutTabPage = string.Format(Shared.ApplicationData.ApplicationData.UIMessages.AboutTabPageTextContent, Shared.ApplicationData.ApplicationData.ApplicationName, version, Shared.ApplicationData.ApplicationData.ApplicationName);
-            aboutTextBlock.Text = aboutTabPage;
+            aboutTextBlock.Text = string.Format(Shared.ApplicationData.ApplicationData.UIMessages.AboutTabPageTextContent, Shared.ApplicationData.ApplicationData.ApplicationName, version, Shared.ApplicationData.ApplicationData.ApplicationName);
             // new Uri throws UriFormatException if the configured address is not absolute, which
             // would stop the window from being built.
             homepageLink.NavigateUri = new Uri(Shared.ApplicationData.ApplicationData.WebAddresses.Soft32UpdaterHomepage);
@@ -187,16 +186,16 @@ namespace WELDETEC.Soft32Updater {
             // Any value outside the three known modes is shown as Update on scan.
             switch (userApplicationSettings.SelectedUpdateMode) {
                 case UpdateMode.UpdateOnScan:
-                    defaultModeRadio.IsChecked = true;
+                    updateOnScanRadio.IsChecked = true;
                     break;
                 case UpdateMode.UpdateTomorrow:
-                    updateModeTwoRadio.IsChecked = true;
+                    updateTomorrowRadio.IsChecked = true;
                     break;
                 case UpdateMode.UpdateNow:
-                    updateModeThreeRadio.IsChecked = true;
+                    updateNowRadio.IsChecked = true;
                     break;
                 default:
-                    defaultModeRadio.IsChecked = true;
+                    updateOnScanRadio.IsChecked = true;
                     break;
             } // switch
         } // LoadTabScanValues
@@ -324,8 +323,8 @@ namespace WELDETEC.Soft32Updater {
         } // UpdateSelfApplication_Click
         private void UpdateSelfApplicationAvailable() {
             // Null when no handler is subscribed; then the click changes only the button text.
-            if (this.TopmostModeSwitched != null) {
-                this.TopmostModeSwitched(this, System.EventArgs.Empty);
+            if (this.SelfUpdateRequested != null) {
+                this.SelfUpdateRequested(this, System.EventArgs.Empty);
             } // if
         } // UpdateSelfApplicationAvailable
         // ----------------------------------------------------------
