@@ -20,10 +20,10 @@ internal static class AssemblyResolver
 
     internal static void RegisterResolver()
     {
-        global::System.AppDomain.CurrentDomain.ResourceResolve += new ResolveEventHandler(AssemblyResolver.ResolveResourceAssembly);
+        AppDomain.CurrentDomain.ResourceResolve += new ResolveEventHandler(AssemblyResolver.ResolveResourceAssembly);
     }
 
-    private static Assembly ResolveResourceAssembly(object o, ResolveEventArgs e)
+    private static Assembly ResolveResourceAssembly(object sender, ResolveEventArgs e)
     {
         // The table is built lazily on the first resolve request, not when the handler is
         // registered.
@@ -57,27 +57,23 @@ internal static class AssemblyResolver
         {
             if (AssemblyResolver._infos == null)
             {
-                string str = "Braronex_Updater, Version=1.0.2.0, Culture=neutral, PublicKeyToken=87dee022d046d7c1|Microsoft.VisualBasic, Version=9.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a|Microsoft.VisualBasic.Compatibility, Version=9.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a|Microsoft.VisualBasic.Compatibility.Data, Version=9.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a|Presentation, Version=3.5.0.0, Culture=neutral, PublicKeyToken=null|Shared, Version=1.0.3.3, Culture=neutral, PublicKeyToken=87dee022d046d7c1|SearchFramework, Version=0.1.0.0, Culture=neutral, PublicKeyToken=87dee022d046d7c1|System, Version=2.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089|System.Core, Version=3.5.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089|System.Data, Version=2.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089|System.Drawing, Version=2.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a|System.Web, Version=2.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a|System.Web.Extensions, Version=3.5.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35|System.Windows.Forms, Version=2.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089|System.Xml, Version=2.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089|System.Xml.Linq, Version=3.5.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089|Web, Version=1.0.1.7, Culture=neutral, PublicKeyToken=87dee022d046d7c1|WebFramework, Version=0.1.0.0, Culture=neutral, PublicKeyToken=87dee022d046d7c1|WindowsBase, Version=0.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35";
+                string assemblyTable = "Braronex_Updater, Version=1.0.2.0, Culture=neutral, PublicKeyToken=87dee022d046d7c1|Microsoft.VisualBasic, Version=9.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a|Microsoft.VisualBasic.Compatibility, Version=9.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a|Microsoft.VisualBasic.Compatibility.Data, Version=9.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a|Presentation, Version=3.5.0.0, Culture=neutral, PublicKeyToken=null|Shared, Version=1.0.3.3, Culture=neutral, PublicKeyToken=87dee022d046d7c1|SearchFramework, Version=0.1.0.0, Culture=neutral, PublicKeyToken=87dee022d046d7c1|System, Version=2.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089|System.Core, Version=3.5.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089|System.Data, Version=2.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089|System.Drawing, Version=2.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a|System.Web, Version=2.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a|System.Web.Extensions, Version=3.5.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35|System.Windows.Forms, Version=2.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089|System.Xml, Version=2.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089|System.Xml.Linq, Version=3.5.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089|Web, Version=1.0.1.7, Culture=neutral, PublicKeyToken=87dee022d046d7c1|WebFramework, Version=0.1.0.0, Culture=neutral, PublicKeyToken=87dee022d046d7c1|WindowsBase, Version=0.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35";
                 // The string is split on ':' into groups; each group is split on '|', the first
                 // part being the name passed to Assembly.Load and every further part a lookup key
                 // mapping to that entry.
-                string[] infos = str.Split(new char[] { ':' });
-                int num2 = infos.Length;
+                string[] groups = assemblyTable.Split(new char[] { ':' });
                 // Keys are compared ordinally, so a requested name must match a key exactly,
                 // including case.
                 Dictionary<string, AssemblyEntry> dictionary = new Dictionary<string, AssemblyEntry>(2, StringComparer.Ordinal);
-                for (int i = 0; i != num2; i++)
+                for (int i = 0; i != groups.Length; i++)
                 {
-                    string info = infos[i];
-                    string[] strArray = info.Split(new char[] { '|' });
-                    AssemblyEntry info2 = new AssemblyEntry(strArray[0]);
-                    int num5 = strArray.Length;
-                    for (int j = 1; j != num5; j++)
+                    string[] parts = groups[i].Split(new char[] { '|' });
+                    AssemblyEntry entry = new AssemblyEntry(parts[0]);
+                    for (int j = 1; j != parts.Length; j++)
                     {
-                        string key = strArray[j];
                         // Add throws on a key listed twice, which would make the first resolve
                         // request fail.
-                        dictionary.Add(key, info2);
+                        dictionary.Add(parts[j], entry);
                     }
                 }
                 AssemblyResolver._infos = dictionary;

@@ -11,26 +11,26 @@ internal sealed class BalloonNotifier
 {
     private ApplicationEvent _LastBalloonKind;
     private Action<ApplicationEvent> _BalloonInteraction;
-    private global::System.Windows.Forms.NotifyIcon _TrayIcon;
+    private System.Windows.Forms.NotifyIcon _TrayIcon;
     private bool _WaitingBalloonClick;
 
     /// <summary>
     /// Shows balloons on trayIcon. A click on one reaches the handlers; IsShowing turns false
     /// when the balloon is gone, whether clicked or closed.
     /// </summary>
-    public BalloonNotifier(global::System.Windows.Forms.NotifyIcon trayIcon)
+    public BalloonNotifier(System.Windows.Forms.NotifyIcon trayIcon)
     {
         this.SetTrayIcon(trayIcon);
         trayIcon.BalloonTipClicked += this.NotifyIcon_BalloonTipClicked;
-        trayIcon.BalloonTipClosed += this.NotifyIcon_BalloonTipShown;
+        trayIcon.BalloonTipClosed += this.NotifyIcon_BalloonTipClosed;
     }
 
-    public global::System.Windows.Forms.NotifyIcon GetTrayIcon()
+    public System.Windows.Forms.NotifyIcon GetTrayIcon()
     {
         return this._TrayIcon;
     }
 
-    public void SetTrayIcon(global::System.Windows.Forms.NotifyIcon TrayIcon)
+    public void SetTrayIcon(System.Windows.Forms.NotifyIcon TrayIcon)
     {
         this._TrayIcon = TrayIcon;
     }
@@ -50,13 +50,13 @@ internal sealed class BalloonNotifier
         Action<ApplicationEvent> balloonInteraction = this._BalloonInteraction;
         while (true)
         {
-            Action<ApplicationEvent> _BalloonInteraction = balloonInteraction;
-            Action<ApplicationEvent> left = (Action<ApplicationEvent>) global::System.Delegate.Combine(_BalloonInteraction, handler);
+            Action<ApplicationEvent> original = balloonInteraction;
+            Action<ApplicationEvent> combined = (Action<ApplicationEvent>) Delegate.Combine(original, handler);
             // Lock-free subscribe: the combined delegate is stored only if no other thread changed
             // the field since it was read; otherwise the loop retries with the newer value, so
             // concurrent adds are never lost.
-            balloonInteraction = Interlocked.CompareExchange<Action<ApplicationEvent>>(ref this._BalloonInteraction, left, _BalloonInteraction);
-            if (balloonInteraction == _BalloonInteraction)
+            balloonInteraction = Interlocked.CompareExchange(ref this._BalloonInteraction, combined, original);
+            if (balloonInteraction == original)
             {
                 return;
             }
@@ -68,12 +68,12 @@ internal sealed class BalloonNotifier
         Action<ApplicationEvent> balloonInteraction = this._BalloonInteraction;
         while (true)
         {
-            Action<ApplicationEvent> _BalloonInteraction = balloonInteraction;
-            Action<ApplicationEvent> source = (Action<ApplicationEvent>) global::System.Delegate.Remove(_BalloonInteraction, handler);
+            Action<ApplicationEvent> original = balloonInteraction;
+            Action<ApplicationEvent> remaining = (Action<ApplicationEvent>) Delegate.Remove(original, handler);
             // Same retry pattern as AddHandler; removing a handler that was never added leaves the
             // list unchanged and still ends the loop on the first try.
-            balloonInteraction = Interlocked.CompareExchange<Action<ApplicationEvent>>(ref this._BalloonInteraction, source, _BalloonInteraction);
-            if (balloonInteraction == _BalloonInteraction)
+            balloonInteraction = Interlocked.CompareExchange(ref this._BalloonInteraction, remaining, original);
+            if (balloonInteraction == original)
             {
                 return;
             }
@@ -82,8 +82,8 @@ internal sealed class BalloonNotifier
 
     public void ShowNotification(ApplicationEvent kind)
     {
-        // Default display time of 5000 ms (0x1388).
-        this.ShowBalloon(kind, 0x1388);
+        // Default display time of 5000 ms.
+        this.ShowBalloon(kind, 5000);
     }
 
     /// <summary>
@@ -118,8 +118,8 @@ internal sealed class BalloonNotifier
             case ApplicationEvent.OutdatedProgramsFound:
                 // Both title and text are format strings filled with the current updates count,
                 // e.g. a count of 3 fills each placeholder {0} with 3.
-                this.GetTrayIcon().BalloonTipTitle = global::System.String.Format(ApplicationData.UIMessages.AvailableUpdatesMessage_BalloonTitle, App.GetAppData().UpdatesCount);
-                this.GetTrayIcon().BalloonTipText = global::System.String.Format(ApplicationData.UIMessages.AvailableUpdatesMessage_BalloonMessage, App.GetAppData().UpdatesCount);
+                this.GetTrayIcon().BalloonTipTitle = string.Format(ApplicationData.UIMessages.AvailableUpdatesMessage_BalloonTitle, App.GetAppData().UpdatesCount);
+                this.GetTrayIcon().BalloonTipText = string.Format(ApplicationData.UIMessages.AvailableUpdatesMessage_BalloonMessage, App.GetAppData().UpdatesCount);
                 this.GetTrayIcon().BalloonTipIcon = System.Windows.Forms.ToolTipIcon.Warning;
                 break;
             case ApplicationEvent.AllProgramsAreUpToDate:
@@ -149,7 +149,7 @@ internal sealed class BalloonNotifier
         this.GetTrayIcon().ShowBalloonTip(balloonTimeoutInMilliSeconds);
         // Pumps pending window messages so the balloon can appear while the caller keeps running
         // on the UI thread.
-        global::System.Windows.Forms.Application.DoEvents();
+        System.Windows.Forms.Application.DoEvents();
         // Set after showing, so IsShowing reports true until a handler clears it; the flag and the
         // last kind are written only once the icon has accepted the balloon.
         this.SetWaitingBalloonClick(true);
@@ -158,7 +158,7 @@ internal sealed class BalloonNotifier
         this._LastBalloonKind = balloonClickKind;
     }
 
-    private void NotifyIcon_BalloonTipShown(object sender, EventArgs e)
+    private void NotifyIcon_BalloonTipClosed(object sender, EventArgs e)
     {
         this.SetWaitingBalloonClick(false);
     }
@@ -168,7 +168,7 @@ internal sealed class BalloonNotifier
         // Handlers run before the flag is cleared, so during a handler IsShowing still returns
         // true.
         this.CallBalloonInteraction(this._LastBalloonKind);
-        this.NotifyIcon_BalloonTipShown(sender, e);
+        this.NotifyIcon_BalloonTipClosed(sender, e);
     }
 
     private void CallBalloonInteraction(ApplicationEvent kind)

@@ -14,8 +14,7 @@ internal sealed class ResourceText
     {
         if (object.ReferenceEquals(_resourceManager, null))
         {
-            ResourceManager manager = new ResourceManager(StringLookup.cx(-1028518541), typeof(ResourceText).Assembly);
-            _resourceManager = manager;
+            _resourceManager = new ResourceManager(StringLookup.cx(-1028518541), typeof(ResourceText).Assembly);
         }
         return _resourceManager;
     }
