@@ -17,8 +17,7 @@ namespace WELDETEC.Soft32Updater.WebFramework {
         /// client reports itself busy while it runs.
         /// </summary>
         public WebClientHelper(bool warmWebClient) {
-            var proxyWClient = new WebClient { Proxy = WebRequest.GetSystemWebProxy() };
-            this.webClient = proxyWClient;
+            this.webClient = new WebClient { Proxy = WebRequest.GetSystemWebProxy() };
             if (warmWebClient) {
                 ThreadPool.QueueUserWorkItem(WarmUpModuleCallback);
             }
@@ -45,8 +44,8 @@ namespace WELDETEC.Soft32Updater.WebFramework {
                     wClient.Dispose();
                 }
             } else {
-                WebClientHelper wcHelper2 = new WebClientHelper(false);
-                result = wcHelper2.DownloadFile(downloadURL, downloadPath);
+                WebClientHelper freshHelper = new WebClientHelper(false);
+                result = freshHelper.DownloadFile(downloadURL, downloadPath);
             }
             return result;
         }
@@ -64,13 +63,13 @@ namespace WELDETEC.Soft32Updater.WebFramework {
                 try {
                     response = this.webClient.UploadFile(uploadURL, filePath);
                     // Success here also needs a non-null response body.
-                    result = response != null ? true : false;
+                    result = response != null;
                 } catch {
                     result = false;
                 }
             } else {
-                WebClientHelper wcHelper2 = new WebClientHelper(false);
-                result = wcHelper2.UploadFile(uploadURL, filePath);
+                WebClientHelper freshHelper = new WebClientHelper(false);
+                result = freshHelper.UploadFile(uploadURL, filePath);
             }
 
             return result;
@@ -93,8 +92,8 @@ namespace WELDETEC.Soft32Updater.WebFramework {
                     result = false;
                 }
             } else {
-                WebClientHelper wcHelper2 = new WebClientHelper(false);
-                result = wcHelper2.UploadBytes(uploadURL, data);
+                WebClientHelper freshHelper = new WebClientHelper(false);
+                result = freshHelper.UploadBytes(uploadURL, data);
             }
             return result;
         }

@@ -51,16 +51,16 @@ namespace WELDETEC.Soft32Updater.WebFramework.Soft32WcfService {
 
             switch(headerType) {
                 case AuthHeaders.IsInternalTest:
-                    MessageHeader headerISTest = MessageHeader.CreateHeader(WCFUtil.IsInternalTestHeaderName, WCFUtil.HeaderNamespace, bool.TrueString);
-                    OperationContext.Current.OutgoingMessageHeaders.Add(headerISTest);
+                    MessageHeader isInternalTestHeader = MessageHeader.CreateHeader(WCFUtil.IsInternalTestHeaderName, WCFUtil.HeaderNamespace, bool.TrueString);
+                    OperationContext.Current.OutgoingMessageHeaders.Add(isInternalTestHeader);
                     break;
 
                 case AuthHeaders.Authentication:
-                    MessageHeader headerU = MessageHeader.CreateHeader(WCFUtil.UsernameHeaderName, WCFUtil.HeaderNamespace, Username.ConvertToUnsecureString());
-                    MessageHeader headerP = MessageHeader.CreateHeader(WCFUtil.PasswordHeaderName, WCFUtil.HeaderNamespace, Password.ConvertToUnsecureString());
+                    MessageHeader usernameHeader = MessageHeader.CreateHeader(WCFUtil.UsernameHeaderName, WCFUtil.HeaderNamespace, Username.ConvertToUnsecureString());
+                    MessageHeader passwordHeader = MessageHeader.CreateHeader(WCFUtil.PasswordHeaderName, WCFUtil.HeaderNamespace, Password.ConvertToUnsecureString());
 
-                    OperationContext.Current.OutgoingMessageHeaders.Add(headerU);
-                    OperationContext.Current.OutgoingMessageHeaders.Add(headerP);
+                    OperationContext.Current.OutgoingMessageHeaders.Add(usernameHeader);
+                    OperationContext.Current.OutgoingMessageHeaders.Add(passwordHeader);
                     break;
 
                 default:
