@@ -88,7 +88,7 @@ namespace WELDETEC.Soft32Updater.SearchFramework
         /// <summary>
         ///     Найденные продукты с приоритетом ниже среднего
         /// </summary>
-        private readonly ArrayList _foundPrograms = new ArrayList();
+        private readonly ArrayList _belowNormalItems = new ArrayList();
 
         #endregion Поля
 
@@ -101,7 +101,7 @@ namespace WELDETEC.Soft32Updater.SearchFramework
             // Wraps the list so that searchers reporting from background threads can append
             // below-normal results concurrently; the other priority lists are plain and get no
             // such guard.
-            _foundPrograms = ArrayList.Synchronized(_foundPrograms);
+            _belowNormalItems = ArrayList.Synchronized(_belowNormalItems);
 
             // Six child searchers are created; their count is what IterationNumber compares
             // against, so adding or removing one changes when results are sent.
@@ -253,7 +253,7 @@ namespace WELDETEC.Soft32Updater.SearchFramework
             _highItems.Clear();
             _aboveNormalItems.Clear();
             _normalItems.Clear();
-            _foundPrograms.Clear();
+            _belowNormalItems.Clear();
 
             // Resets the counter through the setter; with an empty searcher list 0 >= 0 would send
             // results right away.
@@ -319,7 +319,7 @@ namespace WELDETEC.Soft32Updater.SearchFramework
                     break;
                 case ItemPriority.BelowNormal:
                 case ItemPriority.Low:
-                    _foundPrograms.AddRange(foundProducts);
+                    _belowNormalItems.AddRange(foundProducts);
                     break;
                 default:
                     throw new NotImplementedException("Unexpacted priority: " + priority + ".");
@@ -363,7 +363,7 @@ namespace WELDETEC.Soft32Updater.SearchFramework
                 case ItemPriority.BelowNormal:
                     // The synchronized ArrayList is copied into a typed list; entries that are not
                     // IProductInfo are dropped silently.
-                    inputProducts = _foundPrograms.OfType<IProductInfo>().ToList();
+                    inputProducts = _belowNormalItems.OfType<IProductInfo>().ToList();
                     break;
                 case ItemPriority.Normal:
                     inputProducts = _normalItems;

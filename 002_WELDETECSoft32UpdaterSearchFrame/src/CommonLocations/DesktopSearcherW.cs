@@ -193,26 +193,26 @@ namespace WELDETEC.Soft32Updater.SearchFramework.CommonLocations
         {
             foreach (string rawDesktopItem in rawDesktopItems)
             {
-                string additionalInfo;
+                string target;
                 string extension = Path.GetExtension(rawDesktopItem);
                 if (!String.IsNullOrEmpty(extension))
                 {
                     if (extension.Equals(Utils.LinkExtension, StringComparison.InvariantCultureIgnoreCase))
                     {
-                        additionalInfo = Utils.GetShortcutTarget(rawDesktopItem);
+                        target = Utils.GetShortcutTarget(rawDesktopItem);
                     }
                     else
                     {
-                        additionalInfo = rawDesktopItem;
+                        target = rawDesktopItem;
                     }
 
-                    if (!String.IsNullOrEmpty(additionalInfo))
+                    if (!String.IsNullOrEmpty(target))
                     {
                         // Two shortcuts pointing at exactly the same path give one item.
-                        bool exists = destinationList.Any(item => item.ExeLocation.Equals(additionalInfo));
+                        bool exists = destinationList.Any(item => item.ExeLocation.Equals(target));
                         if (!exists)
                         {
-                            var itemFound = new DesktopItem(additionalInfo);
+                            var itemFound = new DesktopItem(target);
                             destinationList.Add(itemFound);
                         }
                     }

@@ -199,9 +199,7 @@ namespace WELDETEC.Soft32Updater.SearchFramework.CommonLocations
                     ExeVersionInfo product = ExeVersionInfo.GetExeVersionInfo(element.ExeLocation);
                     if (product != null)
                     {
-                        bool timeOk = product.Validate();
-
-                        if (timeOk)
+                        if (product.Validate())
                         {
                             product.Priority = Priority;
                             programs.Add(product);

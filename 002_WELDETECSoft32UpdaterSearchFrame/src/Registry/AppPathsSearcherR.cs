@@ -95,7 +95,7 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
                 }
                 // Runs on the completion event, which raises the callback after the worker thread
                 // has finished filling the list.
-                GetProductsInfo();
+                ShowResults();
             };
         }
 
@@ -133,7 +133,7 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
             else
             {
                 GetAppPathsFileNames();
-                GetProductsInfo();
+                ShowResults();
             }
             
         }
@@ -189,7 +189,7 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
             if (isCanceled) return;
 
 
-            IEnumerable<IProductInfo> appsPathsProductInfos = ConvertToUnInstallInformation(appPathsItems);
+            IEnumerable<IProductInfo> appsPathsProductInfos = FilterEntries(appPathsItems);
 
 
             if (isCanceled) return;
@@ -202,7 +202,7 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
         }
 
 
-        private void GetProductsInfo()
+        private void ShowResults()
         {
             if (callbackMethod != null && !isCanceled)
             {
@@ -252,7 +252,7 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
         }
 
 
-        private static IEnumerable<IProductInfo> ConvertToUnInstallInformation(IEnumerable<AppPathsItem> appPathsItems)
+        private static IEnumerable<IProductInfo> FilterEntries(IEnumerable<AppPathsItem> appPathsItems)
         {
             ICollection<IProductInfo> exeVersionInfoCollection = new List<IProductInfo>();
 

@@ -61,18 +61,18 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
         public StartUpSearcherR()
         {
             this.searchWorker.WorkerSupportsCancellation = true;
-            this.searchWorker.DoWork += (@as, by) =>
+            this.searchWorker.DoWork += (sender, e) =>
                                         {
                                             #region Method Implementation
 
                                             if (this.searchWorker.CancellationPending)
                                             {
-                                                by.Cancel = true;
+                                                e.Cancel = true;
                                             }
                                             else
                                             {
                                                 this.PerformSearch();
-                                                by.Result = by.Argument;
+                                                e.Result = e.Argument;
                                             }
 
                                             #endregion Method Implementation
@@ -248,9 +248,9 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
             var regEntries = new List<StartUpItem>();
 
             // Prepare registry location to fetch.
-            string regValue = SpecialLocationsHelper.GetRegistryLocation(RegistryLocations.HKLMRun);
+            string regPath = SpecialLocationsHelper.GetRegistryLocation(RegistryLocations.HKLMRun);
 
-            using (Microsoft.Win32.RegistryKey subKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(regValue))
+            using (Microsoft.Win32.RegistryKey subKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(regPath))
             {
                 if (subKey != null)
                 {
@@ -269,13 +269,13 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
             }
 
             // Prepare registry location to fetch.
-            regValue = SpecialLocationsHelper.GetRegistryLocation(RegistryLocations.HKLMRunOnce);
+            regPath = SpecialLocationsHelper.GetRegistryLocation(RegistryLocations.HKLMRunOnce);
 
-            using (Microsoft.Win32.RegistryKey subKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(regValue))
+            using (Microsoft.Win32.RegistryKey subKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(regPath))
             {
                 if (subKey != null)
                 {
-                    var regEntries2 = (from regEntry in subKey.GetSubKeyNames()
+                    var runOnceEntries = (from regEntry in subKey.GetSubKeyNames()
                                       select
                                           new
                                               {
@@ -284,14 +284,14 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
                                               }).ToList();
 
                     // ReSharper disable AccessToDisposedClosure
-                    regEntries.AddRange(from s in regEntries2
+                    regEntries.AddRange(from s in runOnceEntries
                                         select new StartUpItem()
                                                    {
                                                        ExeLocation = Convert.ToString(
                                                            s.RegValue.GetValue(RegistryNames.StartUpDisabled.Command),
                                                            CultureInfo.InvariantCulture)
                                                    });
-                    foreach (var s in regEntries2)
+                    foreach (var s in runOnceEntries)
                     {
                         s.RegValue.Dispose();
                     }

@@ -62,18 +62,18 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
         public UninstallSearcherR()
         {
             this.searchWorker.WorkerSupportsCancellation = true;
-            this.searchWorker.DoWork += (@as, by) =>
+            this.searchWorker.DoWork += (sender, e) =>
                                         {
                                             #region Method Implementation
 
                                             if (this.searchWorker.CancellationPending)
                                             {
-                                                by.Cancel = true;
+                                                e.Cancel = true;
                                             }
                                             else
                                             {
                                                 this.PerformSearch();
-                                                by.Result = by.Argument;
+                                                e.Result = e.Argument;
                                             }
 
                                             #endregion Method Implementation
@@ -247,10 +247,8 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
             var result = new List<UninstallItem>();
 
             // Create and add normal, non-wow, result list.
-            IEnumerable<UninstallItem> tempResult = GetUninstallRegLocalMachine();
-            IEnumerable<UninstallItem> tempResult2 = GetUninstallRegCurrentUser();
-            result.AddRange(tempResult);
-            result.AddRange(tempResult2);
+            result.AddRange(GetUninstallRegLocalMachine());
+            result.AddRange(GetUninstallRegCurrentUser());
 
             // Get larger Wow list; add it to the normal, non-wow, result list.
             bool is64Bitos = OsTargetPlatform.Is64BitOperatingSystem();
@@ -260,8 +258,7 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
             // with ProgramIsX64 set to true.
             if (is64Bitos)
             {
-                IEnumerable<UninstallItem> tempResult3 = GetUninstallRegLocalMachineWow();
-                result.AddRange(tempResult3); // Wow 64 bit addition is mandatory
+                result.AddRange(GetUninstallRegLocalMachineWow()); // Wow 64 bit addition is mandatory
             }
 
             return result;
@@ -274,11 +271,11 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
         private static IEnumerable<UninstallItem> GetUninstallRegLocalMachine()
         {
             // Prepare registry location to fetch.
-            string regValue = SpecialLocationsHelper.GetRegistryLocation(RegistryLocations.HKLMUninstall);
+            string regPath = SpecialLocationsHelper.GetRegistryLocation(RegistryLocations.HKLMUninstall);
 
             IEnumerable<UninstallItem> result = new List<UninstallItem>();
 
-            using (Microsoft.Win32.RegistryKey subKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(regValue))
+            using (Microsoft.Win32.RegistryKey subKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(regPath))
             {
                 if (subKey != null)
                 {
@@ -325,11 +322,11 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
         private static IEnumerable<UninstallItem> GetUninstallRegCurrentUser()
         {
             // Prepare registry location to fetch.
-            string regValue = SpecialLocationsHelper.GetRegistryLocation(RegistryLocations.HKCUUninstall);
+            string regPath = SpecialLocationsHelper.GetRegistryLocation(RegistryLocations.HKCUUninstall);
 
             IEnumerable<UninstallItem> result = new List<UninstallItem>();
 
-            using (Microsoft.Win32.RegistryKey subKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(regValue))
+            using (Microsoft.Win32.RegistryKey subKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(regPath))
             {
                 if (subKey != null)
                 {
@@ -375,11 +372,11 @@ namespace WELDETEC.Soft32Updater.SearchFramework.Registry
             IEnumerable<UninstallItem> result;
 
             // Prepare registry location to fetch.
-            string regValue = SpecialLocationsHelper.GetRegistryLocation(RegistryLocations.HKLMUninstall);
+            string regPath = SpecialLocationsHelper.GetRegistryLocation(RegistryLocations.HKLMUninstall);
 
             // The entries come from a recursive helper as full registry value names instead of
             // open keys. Each field below is read back through GetValueFromFullRegValueName.
-            ICollection<string> wowEntries = regValue.GetKeysRecursiveFromRegistryToValueName();
+            ICollection<string> wowEntries = regPath.GetKeysRecursiveFromRegistryToValueName();
 
             // An empty collection yields an empty list, so callers never receive null.
             if (wowEntries.Count > 0)
