@@ -409,8 +409,6 @@ namespace WELDETEC.Soft32Updater.Shared.ApplicationData
         /// </summary>
         public static bool Save(ApplicationSettings settings)
         {
-            DateTime tmp;
-
             bool valuesSaved = true;
             if (settings != null)
             {
@@ -444,10 +442,9 @@ namespace WELDETEC.Soft32Updater.Shared.ApplicationData
                     // but renumbering them changes what old stored values mean on load.
                     key.SetValue("UpdateMode", Convert.ToString((int)settings.SelectedUpdateMode, NumberFormatInfo.InvariantInfo), Microsoft.Win32.RegistryValueKind.String);
                     key.SetValue("PeriodicScanFrequency", Convert.ToString((int)settings.ScanFrequency, NumberFormatInfo.InvariantInfo), Microsoft.Win32.RegistryValueKind.String);
-                    tmp = settings.LastCheckedForUpdates;
                     // Invariant format on both write and read, so stored dates do not depend on
                     // the user's regional settings. DateTime.MinValue is stored as it is.
-                    key.SetValue("LastCheckedForUpdates", tmp.ToString(DateTimeFormatInfo.InvariantInfo), Microsoft.Win32.RegistryValueKind.String);
+                    key.SetValue("LastCheckedForUpdates", settings.LastCheckedForUpdates.ToString(DateTimeFormatInfo.InvariantInfo), Microsoft.Win32.RegistryValueKind.String);
                     key.SetValue("LastScan", settings.LastScan.ToString(DateTimeFormatInfo.InvariantInfo), Microsoft.Win32.RegistryValueKind.String);
                     key.SetValue("ClientIdentificator", settings.ClientId, Microsoft.Win32.RegistryValueKind.String);
                     key.SetValue("IncludeBetaUpdates", settings.IncludeBetaUpdates.ToString(), Microsoft.Win32.RegistryValueKind.String);

@@ -177,10 +177,9 @@ namespace WELDETEC.Soft32Updater.Shared.ApplicationReminder
         private static bool IsOverdue(ReminderEntry entry)
         {
             DateTime now = DateTime.Now;
-            ReminderEntry localEntry = entry;
             // Due once the current local time reaches the scheduled time, including any time in
             // the past.
-            if (now >= localEntry.TimeStampOfNewOccurency)
+            if (now >= entry.TimeStampOfNewOccurency)
             {
                 return true;
             }

@@ -94,11 +94,11 @@ namespace WELDETEC.Soft32Updater.Shared.Registry
             var result = new InternetBrowserItem[0];
             var regPath = SpecialLocationsHelper.GetRegistryLocation(regLocation);
             // Read-only open under HKEY_LOCAL_MACHINE; a missing key yields an empty array.
-            using (RegistryKey rklmStartMenuInternetX64 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(regPath, false))
+            using (RegistryKey rklmStartMenuInternet = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(regPath, false))
             {
-                if (rklmStartMenuInternetX64 != null)
+                if (rklmStartMenuInternet != null)
                 {
-                    var browserSoftwareVisibleNames = rklmStartMenuInternetX64.GetSubKeyNames();
+                    var browserSoftwareVisibleNames = rklmStartMenuInternet.GetSubKeyNames();
                     // Sized to the subkey count, so subkeys with no readable command leave null
                     // slots, removed later by GetValidInternetBrowsers.
                     result = new InternetBrowserItem[browserSoftwareVisibleNames.Length];
@@ -108,7 +108,7 @@ namespace WELDETEC.Soft32Updater.Shared.Registry
                         {
                             if (!String.IsNullOrEmpty(browserSoftwareVisibleNames[i]))
                             {
-                                using (var rklmBrowserSoftwareVisibleName = rklmStartMenuInternetX64.OpenSubKey(browserSoftwareVisibleNames[i], false))
+                                using (var rklmBrowserSoftwareVisibleName = rklmStartMenuInternet.OpenSubKey(browserSoftwareVisibleNames[i], false))
                                 {
                                     if (rklmBrowserSoftwareVisibleName != null)
                                     {

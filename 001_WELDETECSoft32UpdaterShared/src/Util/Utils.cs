@@ -42,7 +42,7 @@ namespace WELDETEC.Soft32Updater.Shared.Util
     private static readonly string ExpTrailingCopyrightSequence = "";
     private static readonly string ExpWordWithDot = "";
     private static readonly string ExpIpPort = "";
-    public static readonly string WordSepparatorRegExpression = @"[ ]{1," + 1 + "}";
+    public static readonly string WordSepparatorRegExpression = "[ ]{1,1}";
     public static readonly string VersionFormat = "{0}.{1}.{2}.{3}";
     private static readonly Dictionary<string, object> InstallersNames = new Dictionary<string, object>(StringComparer.InvariantCultureIgnoreCase);
     private static readonly Dictionary<string, object> InstallerNameSubstrings = new Dictionary<string, object>(StringComparer.InvariantCultureIgnoreCase);
@@ -182,11 +182,10 @@ namespace WELDETEC.Soft32Updater.Shared.Util
         return string.Empty;
       }
       StringBuilder builder = new StringBuilder();
-      PropertyInfo[] pa = classType.GetProperties();
-      foreach (PropertyInfo pi in pa)
+      foreach (PropertyInfo property in classType.GetProperties())
       {
-        string value = Convert.ToString(pi.GetValue(classObject, null), CultureInfo.InvariantCulture);
-        builder.Append(pi.Name).Append(SepparatorSequence).Append(value).Append(Environment.NewLine);
+        string value = Convert.ToString(property.GetValue(classObject, null), CultureInfo.InvariantCulture);
+        builder.Append(property.Name).Append(SepparatorSequence).Append(value).Append(Environment.NewLine);
       }
       return builder.ToString();
     }
@@ -265,18 +264,18 @@ namespace WELDETEC.Soft32Updater.Shared.Util
         }
         manufacturer = builder.ToString();
         manufacturer = Regex.Replace(manufacturer, ExpWordWithDot, string.Empty);
-        int tmp = manufacturer.Length;
-        for (int i2 = manufacturer.Length - 1; i2 >= 0; i2--)
+        int end = manufacturer.Length;
+        for (int i = manufacturer.Length - 1; i >= 0; i--)
         {
-          if (!ManufacturerTrailingCharactersToRemove.ContainsKey(manufacturer[i2]))
+          if (!ManufacturerTrailingCharactersToRemove.ContainsKey(manufacturer[i]))
           {
             break;
           }
-          tmp = i2;
+          end = i;
         }
-        if (tmp < manufacturer.Length)
+        if (end < manufacturer.Length)
         {
-          manufacturer = manufacturer.Substring(0, tmp);
+          manufacturer = manufacturer.Substring(0, end);
         }
         return manufacturer.TrimStart(new char[] { SpaceSequence });
       }
@@ -302,18 +301,18 @@ namespace WELDETEC.Soft32Updater.Shared.Util
         productName = Regex.Replace(productName, ExpVersionBuildSequence, string.Empty);
         productName = Regex.Replace(productName, ExpTrailingCopyrightSequence, string.Empty);
         productName = Regex.Replace(productName, ExpWordWithDot, string.Empty);
-        int j = productName.Length;
-        for (int i2 = productName.Length - 1; i2 >= 0; i2--)
+        int end = productName.Length;
+        for (int i = productName.Length - 1; i >= 0; i--)
         {
-          if (!ManufacturerTrailingCharactersToRemove.ContainsKey(productName[i2]))
+          if (!ManufacturerTrailingCharactersToRemove.ContainsKey(productName[i]))
           {
             break;
           }
-          j = i2;
+          end = i;
         }
-        if (j < productName.Length)
+        if (end < productName.Length)
         {
-          productName = productName.Substring(0, j);
+          productName = productName.Substring(0, end);
         }
         string[] words = productName.Split(new char[] { SpaceSequence }, StringSplitOptions.RemoveEmptyEntries);
         productName = string.Join(SpaceSequenceStr, words);
@@ -489,10 +488,9 @@ namespace WELDETEC.Soft32Updater.Shared.Util
       builder.Append(Environment.NewLine).Append("Running instance's assemblies: ").Append(Environment.NewLine);
       try
       {
-        var asm = AppDomain.CurrentDomain.GetAssemblies();
-        foreach (var a in asm)
+        foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
         {
-          builder.AppendLine(a.ToString()).Append(Environment.NewLine);
+          builder.AppendLine(assembly.ToString()).Append(Environment.NewLine);
         }
       }
       catch (Exception exc)
@@ -516,9 +514,7 @@ namespace WELDETEC.Soft32Updater.Shared.Util
 
     public static string GetMD5Hash(string fileName)
     {
-      byte[] hash = GetMD5HashByte(fileName);
-      string result = HashToString(hash);
-      return result;
+      return HashToString(GetMD5HashByte(fileName));
     }
 
     private static string HashToString(byte[] hash)
@@ -561,9 +557,7 @@ namespace WELDETEC.Soft32Updater.Shared.Util
       MemoryStream stream = new MemoryStream(data.Length);
       stream.Write(bs, 0, bs.Length);
       stream.Seek(0, SeekOrigin.Begin);
-      byte[] hash = GetMD5HashByteFromStream(stream);
-      string result = HashToString(hash);
-      return result;
+      return HashToString(GetMD5HashByteFromStream(stream));
     }
 
     public static bool ParseIP_Port(string input, out string ip, out int port)
@@ -623,18 +617,17 @@ namespace WELDETEC.Soft32Updater.Shared.Util
       {
         throw new ArgumentNullException("path");
       }
-      bool isRegistered = IsRegisteredForWindowsStartup(name);
-      if (isRegistered)
+      if (IsRegisteredForWindowsStartup(name))
       {
         return;
       }
-      string keyloc = SpecialLocationsHelper.GetRegistryLocation(RegistryLocations.StartUp);
-      using (RegKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(keyloc))
+      string startUpKeyLocation = SpecialLocationsHelper.GetRegistryLocation(RegistryLocations.StartUp);
+      using (RegKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(startUpKeyLocation))
       {
         key.SetValue(name, path);
       }
-      string keyloc2 = SpecialLocationsHelper.GetRegistryLocation(RegistryLocations.UninstallSoft32Updater);
-      using (RegKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(keyloc2))
+      string uninstallKeyLocation = SpecialLocationsHelper.GetRegistryLocation(RegistryLocations.UninstallSoft32Updater);
+      using (RegKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(uninstallKeyLocation))
       {
         string wasntSelected = Convert.ToString(key.GetValue(RegistryNames.Uninstall.InnoDeselectedTasks));
         wasntSelected = RemoveFromTasksList(wasntSelected, RegistryNames.Uninstall.InnoStartupTask);
@@ -651,13 +644,13 @@ namespace WELDETEC.Soft32Updater.Shared.Util
       {
         throw new ArgumentNullException("name");
       }
-      string keyloc = SpecialLocationsHelper.GetRegistryLocation(RegistryLocations.StartUp);
-      using (RegKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(keyloc))
+      string startUpKeyLocation = SpecialLocationsHelper.GetRegistryLocation(RegistryLocations.StartUp);
+      using (RegKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(startUpKeyLocation))
       {
         key.DeleteValue(name, false);
       }
-      string keyloc2 = SpecialLocationsHelper.GetRegistryLocation(RegistryLocations.UninstallSoft32Updater);
-      using (RegKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(keyloc2))
+      string uninstallKeyLocation = SpecialLocationsHelper.GetRegistryLocation(RegistryLocations.UninstallSoft32Updater);
+      using (RegKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(uninstallKeyLocation))
       {
         string wasntSelected = Convert.ToString(key.GetValue(RegistryNames.Uninstall.InnoDeselectedTasks));
         wasntSelected = AddToTasksList(wasntSelected, RegistryNames.Uninstall.InnoStartupTask, false);
@@ -675,8 +668,8 @@ namespace WELDETEC.Soft32Updater.Shared.Util
         throw new ArgumentNullException("name");
       }
       bool isRegistered = false;
-      string keyloc = SpecialLocationsHelper.GetRegistryLocation(RegistryLocations.StartUp);
-      using (RegKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(keyloc))
+      string startUpKeyLocation = SpecialLocationsHelper.GetRegistryLocation(RegistryLocations.StartUp);
+      using (RegKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(startUpKeyLocation))
       {
         object startUpValue = key.GetValue(name);
         isRegistered = (startUpValue != null);
@@ -759,8 +752,7 @@ namespace WELDETEC.Soft32Updater.Shared.Util
         int dec1 = Convert.ToInt32(hex1, 16);
         int dec2 = Convert.ToInt32(hex2, 16);
         int dec3 = Convert.ToInt32(hex3, 16);
-        string temp = string.Format(VersionFormat, dec1.ToString(NumberFormatInfo.InvariantInfo), dec2.ToString(NumberFormatInfo.InvariantInfo), dec3.ToString(NumberFormatInfo.InvariantInfo), ExeVersionInfo.EmptyVersionComponentReplacement);
-        return temp;
+        return string.Format(VersionFormat, dec1.ToString(NumberFormatInfo.InvariantInfo), dec2.ToString(NumberFormatInfo.InvariantInfo), dec3.ToString(NumberFormatInfo.InvariantInfo), ExeVersionInfo.EmptyVersionComponentReplacement);
       }
       catch
       {
@@ -783,10 +775,10 @@ namespace WELDETEC.Soft32Updater.Shared.Util
         {
           if (bcVersion[0] > 255)
           {
-            throw new ArgumentException("Major version cannot be bigger than " + 255);
+            throw new ArgumentException("Major version cannot be bigger than 255");
           }
           uint majorVersion = bcVersion[0];
-          string majorVersionHex = majorVersion.ToString("X" + 2);
+          string majorVersionHex = majorVersion.ToString("X2");
           result = string.Format(VersionFormat, majorVersionHex, ZeroSequence2, ZeroSequence4, ExeVersionInfo.EmptyVersionComponentReplacement);
           break;
         }
@@ -794,16 +786,16 @@ namespace WELDETEC.Soft32Updater.Shared.Util
         {
           if (bcVersion[0] > 255)
           {
-            throw new ArgumentException("Major version cannot be bigger than " + 255);
+            throw new ArgumentException("Major version cannot be bigger than 255");
           }
           if (bcVersion[1] > 255)
           {
-            throw new ArgumentException("Minor version cannot be bigger than " + 255);
+            throw new ArgumentException("Minor version cannot be bigger than 255");
           }
           uint majorVersion = bcVersion[0];
-          string majorVersionHex = majorVersion.ToString("X" + 2);
+          string majorVersionHex = majorVersion.ToString("X2");
           uint minorVersion = bcVersion[1];
-          string minorVersionHex = minorVersion.ToString("X" + 2);
+          string minorVersionHex = minorVersion.ToString("X2");
           result = string.Format(VersionFormat, majorVersionHex, minorVersionHex, ZeroSequence4, ExeVersionInfo.EmptyVersionComponentReplacement);
           break;
         }
@@ -811,22 +803,22 @@ namespace WELDETEC.Soft32Updater.Shared.Util
         {
           if (bcVersion[0] > 255)
           {
-            throw new ArgumentException("Major version cannot be bigger than " + 255);
+            throw new ArgumentException("Major version cannot be bigger than 255");
           }
           if (bcVersion[1] > 255)
           {
-            throw new ArgumentException("Minor version cannot be bigger than " + 255);
+            throw new ArgumentException("Minor version cannot be bigger than 255");
           }
           if (bcVersion[2] > 65535)
           {
-            throw new ArgumentException("Buildnumber cannot be bigger than " + 65535);
+            throw new ArgumentException("Buildnumber cannot be bigger than 65535");
           }
           uint majorVersion = bcVersion[0];
-          string majorVersionHex = majorVersion.ToString("X" + 2);
+          string majorVersionHex = majorVersion.ToString("X2");
           uint minorVersion = bcVersion[1];
-          string minorVersionHex = minorVersion.ToString("X" + 2);
+          string minorVersionHex = minorVersion.ToString("X2");
           uint buildNumber = bcVersion[2];
-          string buildNumberHex = buildNumber.ToString("X" + 4);
+          string buildNumberHex = buildNumber.ToString("X4");
           result = string.Format(VersionFormat, majorVersionHex, minorVersionHex, buildNumberHex, ExeVersionInfo.EmptyVersionComponentReplacement);
           break;
         }

@@ -11,10 +11,7 @@ namespace WELDETEC.Soft32Updater.Shared.Util
 
         static WebUtility2()
         {
-            char[] delimiters = new char[2];
-            delimiters[0] = ';';
-            delimiters[1] = '&';
-            EntityDelimiters = delimiters;
+            EntityDelimiters = new char[] { ';', '&' };
         }
 
         /// <summary>
@@ -97,7 +94,7 @@ namespace WELDETEC.Soft32Updater.Shared.Util
             }
 
             // When this returns -1, the input comes back unchanged and no writer is allocated.
-            int firstToEncode = mq(value, 0);
+            int firstToEncode = IndexOfCharToEncode(value, 0);
             if (firstToEncode == -1)
             {
                 return value;
@@ -156,7 +153,7 @@ namespace WELDETEC.Soft32Updater.Shared.Util
         /// <summary>
         /// The index of the first character from startIndex on that HtmlEncode changes, or -1.
         /// </summary>
-        private static int mq(string value, int startIndex)
+        private static int IndexOfCharToEncode(string value, int startIndex)
         {
             for (int index = startIndex; index < value.Length; index++)
             {

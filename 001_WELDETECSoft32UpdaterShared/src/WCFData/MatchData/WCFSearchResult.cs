@@ -737,7 +737,6 @@ namespace WELDETEC.Soft32Updater.Shared.WCFData.MatchData
 
         public static WCFSearchResult[] FromXElementParrent( XElement xElement )
             {
-            XElement currentXElement = null;
             var toReturn = new List<WCFSearchResult>();
             if ( xElement != null )
                 {
@@ -745,8 +744,7 @@ namespace WELDETEC.Soft32Updater.Shared.WCFData.MatchData
                 // validation are dropped. A null element gives an empty array.
                 foreach ( var element in xElement.Elements() )
                     {
-                    currentXElement = element;
-                    var searchResult = FromXElement( currentXElement );
+                    var searchResult = FromXElement( element );
                     if ( searchResult != null )
                         {
                         toReturn.Add( searchResult );

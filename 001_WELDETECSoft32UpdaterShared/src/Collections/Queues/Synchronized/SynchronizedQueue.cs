@@ -123,8 +123,7 @@ namespace WELDETEC.Soft32Updater.Shared.Collections.Queues.Synchronized
                                 if (queue.Count <= 0)
                                     break;
 
-                                var temp = queue.Dequeue();
-                                list.Add(temp);
+                                list.Add(queue.Dequeue());
                             }
                         }
                     }
