@@ -522,9 +522,9 @@ namespace WELDETEC.Soft32Updater.Shared.ApplicationData
         {
             // Only the match results are read back. Distinct matches and updates are not stored
             // and are derived again on demand.
-            WCFSearchResult[] usageData = WCFSearchResult.FromXElementParrent(doc.Root.Element(WCFSearchResult.SearchResultsGroupElementName));
+            WCFSearchResult[] matchResults = WCFSearchResult.FromXElementParrent(doc.Root.Element(WCFSearchResult.SearchResultsGroupElementName));
 
-            this.SetMatchResults(usageData);
+            this.SetMatchResults(matchResults);
         }
 
         #endregion

@@ -412,11 +412,11 @@ namespace WELDETEC.Soft32Updater.Shared.ApplicationData
             bool valuesSaved = true;
             if (settings != null)
             {
-                string appGUID = SpecialLocationsHelper.GetRegistryLocation(RegistryLocations.ApplicationSettings);
+                string settingsKeyPath = SpecialLocationsHelper.GetRegistryLocation(RegistryLocations.ApplicationSettings);
                 Microsoft.Win32.RegistryKey key = null;
                 try
                 {
-                    key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(appGUID, Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree);
+                    key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(settingsKeyPath, Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree);
                     // An empty location is skipped rather than written, so the stored value keeps
                     // its old contents.
                     if (!string.IsNullOrEmpty(settings.InstallLocation))
@@ -487,13 +487,13 @@ namespace WELDETEC.Soft32Updater.Shared.ApplicationData
             // Set first so that filling the properties does not raise PropertyChanged or mark the
             // settings as changed.
             settings.SetInitializing(true);
-            string appGUID = SpecialLocationsHelper.GetRegistryLocation(RegistryLocations.ApplicationSettings);
+            string settingsKeyPath = SpecialLocationsHelper.GetRegistryLocation(RegistryLocations.ApplicationSettings);
             Microsoft.Win32.RegistryKey key = null;
             bool writeBack = false;
             try
             {
                 //Creates new on necessary
-                key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(appGUID, Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree);
+                key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(settingsKeyPath, Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree);
                 // When no location is stored, the folder of the running executable is used,
                 // without setting writeBack. Each GetValue result is cast to string, so a
                 // non-string value of the wrong registry kind throws here and leaves the rest at

@@ -553,9 +553,9 @@ namespace WELDETEC.Soft32Updater.Shared.Util
       {
         throw new ArgumentNullException("The string should not be null.");
       }
-      byte[] bs = data.GetBytes();
+      byte[] bytes = data.GetBytes();
       MemoryStream stream = new MemoryStream(data.Length);
-      stream.Write(bs, 0, bs.Length);
+      stream.Write(bytes, 0, bytes.Length);
       stream.Seek(0, SeekOrigin.Begin);
       return HashToString(GetMD5HashByteFromStream(stream));
     }

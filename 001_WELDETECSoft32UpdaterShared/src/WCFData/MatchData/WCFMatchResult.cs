@@ -168,9 +168,9 @@ namespace WELDETEC.Soft32Updater.Shared.WCFData.MatchData
                     // A value that does not parse sets the id to 0, which IsValid treats as
                     // invalid.
                     case DBProductIdStr:
-                        long lv;
-                        long.TryParse(value, out lv);
-                        DBProductId = lv;
+                        long productId;
+                        long.TryParse(value, out productId);
+                        DBProductId = productId;
                         break;
                     case DBProductManufacturerStr:
                         DBProductManufacturer = value;
@@ -194,10 +194,10 @@ namespace WELDETEC.Soft32Updater.Shared.WCFData.MatchData
                     // previous value, so writing an empty string read from a null id gives null
                     // again.
                     case DBProductVersionIdStr:
-                        long plv;
-                        if (long.TryParse(value, out plv))
+                        long productVersionId;
+                        if (long.TryParse(value, out productVersionId))
                         {
-                            DBProductVersionId = plv;
+                            DBProductVersionId = productVersionId;
                         }
                         else
                         {
@@ -205,10 +205,10 @@ namespace WELDETEC.Soft32Updater.Shared.WCFData.MatchData
                         }
                         break;
                     case DBBetaProductVersionIdStr:
-                        long dbvidv;
-                        if (long.TryParse(value, out dbvidv))
+                        long betaVersionId;
+                        if (long.TryParse(value, out betaVersionId))
                         {
-                            DBBetaProductVersionId = dbvidv;
+                            DBBetaProductVersionId = betaVersionId;
                         }
                         else
                         {
@@ -231,9 +231,9 @@ namespace WELDETEC.Soft32Updater.Shared.WCFData.MatchData
                     // Anything other than "True" or "False" in any case, with optional surrounding
                     // spaces, sets false.
                     case SetInactiveDueToDetectionAffinityStr:
-                        bool bv;
-                        bool.TryParse(value, out bv);
-                        SetInactiveDueToDetectionAffinity = bv;
+                        bool inactive;
+                        bool.TryParse(value, out inactive);
+                        SetInactiveDueToDetectionAffinity = inactive;
                         break;
                 }
             }

@@ -926,11 +926,11 @@ namespace WELDETEC.Soft32Updater
     {
       Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, (Action)delegate
       {
-        var packs = GetAppData().GetUpdates(ApplicationSettings.IncludeBetaUpdates);
-        var items = GenerateMenuItemByProductsReleases(packs);
+        var updates = GetAppData().GetUpdates(ApplicationSettings.IncludeBetaUpdates);
+        var items = GenerateMenuItemByProductsReleases(updates);
         updatesAvailableItem.MenuItems.Clear();
         updatesAvailableItem.MenuItems.AddRange(items);
-        updatesAvailableItem.Text = string.Format(ApplicationData.UIMessages.AvailableUpdatesMessage_ContextMenu, packs.Length);
+        updatesAvailableItem.Text = string.Format(ApplicationData.UIMessages.AvailableUpdatesMessage_ContextMenu, updates.Length);
       });
     }
 
